@@ -91,7 +91,7 @@ namespace WorldOfObmerex {
             City city = near ?? c.cities[w.rnd.Next(c.cities.Count)];
             // City and fertile buildings are placed within 12 tiles, others within 45; buildings
             // that need a city override both with 8.
-            int range = def.place == Place.City || def.place == Place.Fertile ? 12 : 45; if (def.needsCity) range = 8;
+            int range = def.place == Place.Fertile ? 12 : 45; if (def.needsCity) range = 8;
             if (!w.FindSpot(c, def, city.x, city.y, range, fertile, out Vector2Int s)) return false;
             w.PlaceBuilding(def, s.x, s.y, c, false, 1);
             return true;

@@ -135,7 +135,7 @@ namespace WorldOfObmerex
         private bool RaidTarget(MilUnit u, out int tx, out int ty)
         {
             tx = ty = -1;
-            if (u.dead || !u.IsAir || u.mission == Mission.None) return false;
+            if (u.dead || !u.IsAir || u.mission == Mission.Reserve) return false;
             // An explicit bombing or ground-support target wins; otherwise a recent hit (this
             // month or last) counts as the target.
             if (u.ax >= 0 && w.map.In(u.ax, u.ay) && (u.mission == Mission.Bombing || u.mission == Mission.GroundSupport))

@@ -2,11 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 
 namespace WorldOfObmerex {
-	/// <summary>What a building is for.</summary>
-	public enum BCat { Resource, Production, Infrastructure, Culture, Government, Military, Entertainment, Senate }
-	/// <summary>Whether a building can be placed anywhere or must go in a city or on a deposit.</summary>
-	public enum Place { Anywhere, City, Deposit }
-
 	/// <summary>
 	/// Blueprint for a building — part of the shared, read-only game data.
 	/// </summary>

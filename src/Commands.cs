@@ -441,7 +441,7 @@ namespace WorldOfObmerex
             Military.SetOrder(w, u, enemy ? Order.Attack : Order.Move, x, y);
             if (u.path != null) return u.name + (enemy ? ": наступает, " : ": выдвигается, ") + (u.path.Count - 1) + " кл.";
             return u.x == x && u.y == y ? u.name + " уже на месте"
-                 : u.order == Order.None ? u.name + ": туда нет сухопутного пути (вода или чужая страна, с которой нет войны)"
+                 : u.order == Order.Hold ? u.name + ": туда нет сухопутного пути (вода или чужая страна, с которой нет войны)"
                  : null;
         }
 

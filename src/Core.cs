@@ -28,7 +28,7 @@ namespace WorldOfObmerex
     /// </summary>
     public enum Msg : byte
     {
-        Hello = 1, Welcome, Lobby, Pick, Snapshot, Cmd, Tick, Speed, Hash, Resync, Kick, Bye
+        Hello = 1, Welcome, Lobby, Pick, Snapshot, Cmd, Tick, Speed, Hash, Resync, Kick, Bye, Reject
     }
     /// <summary>
     /// Command kinds are sent as a byte, so the list must stay under 256 entries and keep its order

@@ -81,6 +81,7 @@ namespace WorldOfObmerex
         public int foodVariety;
         [Since(7)] public int style;
         [Since(8)] public int lastEventMonth;
+        [Since(9)] public int[] spyReadyMonth;   // по id цели: месяц, когда агентура снова готова
 
         public int Count(string defId)
         {

@@ -6,14 +6,14 @@ namespace WorldOfObmerex
 {
     public class Diplomacy
     {
-        readonly World w;
-        readonly int n;
+        public readonly World w;
+        public readonly int n;
         public float[,] rel;
         public bool[,] war, trade, ally, adj;
         public int[,] warMonths, truce;
         public int[] preWar;   // владелец до войны (для разделения территории) или −2
         public short[] dmz;  // демилитаризованная зона: убывает на 1 в месяц, >0 — зона действует
-        int dmzTiles;
+        public int dmzTiles;
         public List<Offer> offers = new List<Offer>();
         public List<Treaty> treaties = new List<Treaty>();
 

@@ -221,7 +221,7 @@ namespace WorldOfObmerex
             GUILayout.BeginHorizontal();
             GUILayout.Label("<b>Развлечения и туризм</b>   " + (b.built ? Stars(b.rating) : ""), rich);
             GUILayout.FlexibleSpace();
-            if (d.season != Season.None && b.built) GUILayout.Label(Leisure.SeasonName(W, b), rich);
+            if (d.season != 0 && b.built) GUILayout.Label(Leisure.SeasonName(W, b), rich);
             GUILayout.EndHorizontal();
             if (!b.built)
             {
@@ -381,8 +381,8 @@ namespace WorldOfObmerex
             // Tourism draw thresholds are 1.8, 1 and 0.5; a value of 0.7, for example, reads
             // "есть".
             sb.Append("   Туристы: ").Append(lz.tourism >= 1.8f ? "очень много" : lz.tourism >= 1f ? "много" : lz.tourism >= 0.5f ? "есть" : "мало");
-            if (lz.season == Season.Winter) sb.Append("   Сезон: зима");
-            if (lz.season == Season.Summer) sb.Append("   Сезон: лето");
+            if (lz.season == 1) sb.Append("   Сезон: зима");
+            if (lz.season == 2) sb.Append("   Сезон: лето");
             if (lz.minCity > 0) sb.Append("\nНужен город от стадии «").Append(LeisureDB.CityLevelName(lz.minCity)).Append("»");
             sb.Append("</color>\n<color=#9ab>Уникальные улучшения: ");
             for (int i = 0; i < lz.ups.Length; i++) sb.Append(i > 0 ? ", " : "").Append(lz.ups[i].name);
@@ -398,7 +398,7 @@ namespace WorldOfObmerex
         {
             if (t == null) return;
             // Goods treaties send the goods index; other treaties send -1.
-            SetDipMsg(gm.Exec(Command.Make(Op.CancelTrade, t.payer.id, t.receiver.id, t.IsGoods ? (int)t.goods : -1)));
+            SetDipMsg(gm.Exec(Command.Make(Op.CancelTreaty, t.payer.id, t.receiver.id, t.IsGoods ? (int)t.goods : -1)));
         }
         int MyOffers() { int n = 0; foreach (var o in W.diplo.offers) if (W.diplo.To(o) == P) n++; return n; }
 

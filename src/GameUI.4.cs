@@ -42,7 +42,7 @@ namespace WorldOfObmerex
 
             // Local helper so the branch totals below read as sums of equipment counted inside
             // units, not stock in the depots.
-            int inBranch(Eq e) { return InUnits(m, e); }
+            float inBranch(Eq e) { return InUnits(m, e); }
             float armor = inBranch(Eq.Tanks) + inBranch(Eq.HeavyTanks) + inBranch(Eq.APC);
             float arty = inBranch(Eq.Guns);
             float air2 = inBranch(Eq.Fighters) + inBranch(Eq.Bombers) + inBranch(Eq.ReconPlanes) + inBranch(Eq.Helicopters) + inBranch(Eq.Drones);

@@ -256,7 +256,7 @@ namespace WorldOfObmerex {
             // null, meaning no refusal reason. The last argument says whether the partner is the
             // payer.
             if (GUILayout.Button((c.isPlayer || d.DealRefusal(c, C, amt, !dealIPay) == null ? "<color=#7d7>" : "<color=#f99>") + "Предложить</color>", button, GUILayout.Width(92)))
-                SetDipMsg(gm.Exec(Command.Make(Op.DealOffer, c.id, dealIPay ? 1 : 0, Diplomacy.DealTerms[dealTerm], 0, "", amt)));
+                SetDipMsg(gm.Exec(Command.Make(Op.ProposeDeal, c.id, dealIPay ? 1 : 0, Diplomacy.DealTerms[dealTerm], 0, "", amt)));
             GUILayout.EndHorizontal();
             if (!dealIPay && !c.isPlayer) GUILayout.Label("<color=#9ab>" + c.name + " готова платить вам до ~" + Mathf.FloorToInt(d.MaxPay(c, C)) + " в месяц (зависит от отношений, её доходов и казны)</color>", rich);
         }

@@ -61,7 +61,7 @@ namespace WorldOfObmerex
                 for (int cx = 0; cx < vw; cx++)
                 {
                     int i = cy * vw + cx;
-                    verts[i] = new Vector3(cx * MapData.TILE, m.vy[i], cy * MapData.TILE);
+                    verts[i] = new Vector3(cx * MapData.TileSize, m.vy[i], cy * MapData.TileSize);
                     // UV runs from 0 at the first vertex to 1 at the last, so each tile maps to
                     // exactly P×P texels of the texture.
                     uv[i] = new Vector2((float)cx / m.W, (float)cy / m.H);
@@ -158,9 +158,9 @@ namespace WorldOfObmerex
                         float px, pz;
                         if (border)
                         {   // trees pushed to the tile edges so they don't hide the building
-                            px = (x + (j == 0 ? 0.1f : 0.9f)) * MapData.TILE; pz = (y + 0.1f + fz * 0.8f) * MapData.TILE;
+                            px = (x + (j == 0 ? 0.1f : 0.9f)) * MapData.TileSize; pz = (y + 0.1f + fz * 0.8f) * MapData.TileSize;
                         }
-                        else { px = (x + 0.15f + fx * 0.7f) * MapData.TILE; pz = (y + 0.15f + fz * 0.7f) * MapData.TILE; }
+                        else { px = (x + 0.15f + fx * 0.7f) * MapData.TileSize; pz = (y + 0.15f + fz * 0.7f) * MapData.TileSize; }
                         float py = m.SampleY(px, pz);
                         // rs sets both height (0.9–1.7) and base radius (0.32–0.47), so taller
                         // trees are also wider.
@@ -240,7 +240,7 @@ namespace WorldOfObmerex
             cursor.name = "Cursor";
             Destroy(cursor.GetComponent<Collider>());
             cursor.transform.SetParent(transform, false);
-            cursor.transform.localScale = new Vector3(MapData.TILE * 0.96f, 0.06f, MapData.TILE * 0.96f);
+            cursor.transform.localScale = new Vector3(MapData.TileSize * 0.96f, 0.06f, MapData.TileSize * 0.96f);
             cursorMat = Visuals.NewMat(Color.green, 0f);
             cursorMat.EnableKeyword("_EMISSION");
             var cmr = cursor.GetComponent<Renderer>(); cmr.sharedMaterial = cursorMat; cmr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -274,7 +274,7 @@ namespace WorldOfObmerex
             // Selection sits lower (0.04) than the cursor (0.12), so the hover cursor draws on top
             // when both mark one tile.
             selection.transform.position = m.Center(x, y) + new Vector3(0, 0.04f, 0);
-            selection.transform.localScale = new Vector3(MapData.TILE * size * 1.05f, 0.05f, MapData.TILE * size * 1.05f);
+            selection.transform.localScale = new Vector3(MapData.TileSize * size * 1.05f, 0.05f, MapData.TileSize * size * 1.05f);
         }
 
         // Repaint the whole texture from map data (biome/rivers/cities/borders/political).

@@ -5,7 +5,7 @@ namespace WorldOfObmerex
     public class Market
     {
         public float[] price = new float[78], trend = new float[78];
-        readonly float[] lastPrice = new float[78];
+        public readonly float[] lastPrice = new float[78];
         public Market() { for (int i = 0; i < 78; i++) { price[i] = ResDB.BasePrice[i]; lastPrice[i] = price[i]; } }
 
         public float Fee(World w, Country c)

@@ -1200,7 +1200,7 @@ namespace WorldOfObmerex
                 }
             foreach (MilUnit u in c.mil.units)
                 if (!u.dead && u.t.aaPower > 0) p += u.t.aaPower * u.strength * SupplyF(u);
-            p *= 1f + c.mil.catBonus[(int)UCat.Aa];
+            p *= 1f + c.mil.catBonus[(int)UCat.AA];
             if (radar) p *= 1.4f;
             if (c.Count("command") > 0) p *= 1.1f;
             return p;
@@ -1215,7 +1215,7 @@ namespace WorldOfObmerex
             foreach (MilUnit u in c.mil.units)
                 if (!u.dead && u.IsLand && u.t.aaPower > 0 && Dist(u.x, u.y, x, y) <= 4)
                     p += u.t.aaPower * u.strength * SupplyF(u);
-            p *= 1f + c.mil.catBonus[(int)UCat.Aa];
+            p *= 1f + c.mil.catBonus[(int)UCat.AA];
             if (RadarNear(c, x, y, 12)) p *= 1.5f;
             return p;
         }
@@ -1874,7 +1874,7 @@ namespace WorldOfObmerex
         static float IntelGain(Country a)
         {
             float g = 0;
-            float cat = 1f + a.mil.catBonus[(int)UCat.Intel];
+            float cat = 1f + a.mil.catBonus[(int)UCat.Recon];
             foreach (MilUnit u in a.mil.units)
             {
                 if (u.dead) continue;

@@ -452,6 +452,7 @@ namespace WorldOfObmerex
                         h.OnHash(m, r.ReadInt64());
                         break;
 
+                    case Msg.Reject:
                     case Msg.Kick:
                         string why = r.ReadString();
                         if (server != null) server.Close();

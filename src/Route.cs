@@ -5,6 +5,9 @@ namespace WorldOfObmerex
 {
     public class Route
     {
+        /// <summary>Route kinds stored in type; Sea and Air are Transport's port and airport routes.</summary>
+        public enum Type { Road = 1, Rail, Sea, Air, Maglev }
+        public const int Road = (int)Type.Road, Rail = (int)Type.Rail, Sea = (int)Type.Sea, Air = (int)Type.Air;
         public int type;   // 1 — шоссе, 2 — железная дорога
         public Country owner;
         public City a, b;

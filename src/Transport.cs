@@ -99,7 +99,7 @@ namespace WorldOfObmerex
             // material swap only, the strip mesh is untouched. Distinct surfaces either way. RefreshRoadStyles()
             // re-points these renderers later.
             mr.sharedMaterial = r.type == Route.Rail ? railMat
-                : (r.owner != null && r.owner.era >= Era.Modern ? roadModernMat : roadMat);
+                : (r.owner != null && r.owner.era >= 2 ? roadModernMat : roadMat);
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             r.go = go;
             if (r.type == Route.Road) roadRenderers[r] = mr;
@@ -178,7 +178,7 @@ namespace WorldOfObmerex
                 // Renderers destroyed elsewhere compare equal to null in Unity and are skipped.
                 // Their entries stay in the dictionary.
                 if (kv.Value == null) continue;
-                kv.Value.sharedMaterial = r.owner != null && r.owner.era >= Era.Modern ? roadModernMat : roadMat;
+                kv.Value.sharedMaterial = r.owner != null && r.owner.era >= 2 ? roadModernMat : roadMat;
             }
         }
 

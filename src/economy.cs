@@ -112,7 +112,7 @@ namespace WorldOfObmerex
                 c.foodVariety = 0;
                 return;
             }
-            int wheat = (int)Res.Wheat;
+            int wheat = (int)Res.Grain;
             int kinds = 0;
             // Wheat is left out of the even split, so other foods are eaten first and add variety.
             for (int i = 0; i < 78; i++)
