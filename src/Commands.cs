@@ -222,7 +222,7 @@ namespace WorldOfObmerex
                 {
                     var t = dp.treaties.Find(x => x.deal && x.payer.id == cmd.i[0] && x.receiver.id == cmd.i[1]
                         && (x.IsGoods ? (int)x.goods : -1) == cmd.i[2] && (x.payer == c || x.receiver == c));
-                    return t != null ? dp.CancelTreaty(c, t) : null;
+                    return dp.CancelTreaty(c, t);
                 }
                 case Op.ProposeDeal:
                 {

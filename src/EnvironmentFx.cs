@@ -30,7 +30,7 @@ namespace WorldOfObmerex
                 sun = s.AddComponent<Light>();
                 sun.type = LightType.Directional;
             }
-            sun.shadows = LightShadows.Soft;
+            sun.shadows = Settings.Shadows ? LightShadows.Soft : LightShadows.None;
             RenderSettings.sun = sun;
             RenderSettings.ambientMode = UnityEngine.Rendering.AmbientMode.Flat;
             RenderSettings.fog = true;

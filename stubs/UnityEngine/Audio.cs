@@ -10,9 +10,7 @@ namespace UnityEngine
         readonly object gate = new object();
         float[] data;
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        int samples, channels, frequency;
         public float length { get { return frequency > 0 ? samples / (float)frequency : 0f; } }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
@@ -36,20 +34,9 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Copies samples out from offsetSamples.</summary>
-        public bool GetData(float[] target, int offsetSamples)
-        {
-            lock (gate)
-            {
-                int start = offsetSamples * channels;
-                int n = Math.Min(target.Length, data.Length - start);
-                if (n > 0) Array.Copy(data, start, target, 0, n);
-                return true;
-            }
-        }
     }
 
-    /// <summary>Keeps clip, volume, pitch and the rest; Play/Stop only set isPlaying.</summary>
+    /// <summary>Keeps clip, volume, pitch and the rest; Play/Stop only set isPlaying; PlayOneShot does nothing.</summary>
     public class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
@@ -59,13 +46,10 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool isPlaying { get; private set; }
-        /// <summary>The last clip given to PlayOneShot.</summary>
-        public AudioClip lastOneShot { get; private set; }
 
         public void Play() { isPlaying = clip != null; }
         public void Stop() { isPlaying = false; time = 0f; }
-        public void PlayOneShot(AudioClip c, float volumeScale) { lastOneShot = c; }
-        public void PlayOneShot(AudioClip c) { PlayOneShot(c, 1f); }
+        public void PlayOneShot(AudioClip c, float volumeScale) { }
     }
 
     public class AudioListener : Behaviour

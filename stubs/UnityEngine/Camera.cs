@@ -11,7 +11,7 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float aspect { get { return Screen.width / (float)Screen.height; } }
+        internal float aspect { get { return Screen.width / (float)Screen.height; } }
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
         public static Camera main

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, MouseUp = 1, MouseDrag = 3, KeyDown = 4, Repaint = 7, Layout = 8, Used = 12 }
     public enum KeyCode { None = 0, Return = 13, Escape = 27, KeypadEnter = 271 }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
@@ -26,7 +26,6 @@ namespace UnityEngine
         public Vector2 mousePosition
         {
             get { return GUI.matrix.inverse.MultiplyPoint3x4(new Vector3(rawMouse.x, rawMouse.y, 0f)); }
-            set { Vector3 p = GUI.matrix.MultiplyPoint3x4(value); rawMouse = new Vector2(p.x, p.y); }
         }
 
         /// <summary>Marks the event as handled.</summary>
@@ -36,7 +35,6 @@ namespace UnityEngine
     public class GUIContent
     {
         public string text { get; set; }
-        public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
         public static GUIContent none { get { return new GUIContent(""); } }
     }
@@ -45,13 +43,11 @@ namespace UnityEngine
     public class GUIStyleState
     {
         public Color textColor { get; set; } = Color.black;
-        public Texture2D background { get; set; }
         internal GUIStyleState Copy() { return (GUIStyleState)MemberwiseClone(); }
     }
 
     public class GUIStyle
     {
-        public string name { get; set; } = "";
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public TextAnchor alignment { get; set; }
@@ -65,12 +61,12 @@ namespace UnityEngine
         /// <summary>A copy with copies of the states.</summary>
         public GUIStyle(GUIStyle other)
         {
-            name = other.name; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
+            fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy();
         }
 
-        public static GUIStyle none { get { return new GUIStyle { name = "none" }; } }
+        public static GUIStyle none { get { return new GUIStyle(); } }
 
         /// <summary>Height of the text at this width: lines (wrapped by an average glyph width) × line height.</summary>
         public float CalcHeight(GUIContent content, float width)
@@ -88,11 +84,8 @@ namespace UnityEngine
 
     public class GUISkin : Object
     {
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box", alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
-        public GUIStyle toggle { get; set; } = new GUIStyle { name = "toggle" };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
+        public GUIStyle button { get; set; } = new GUIStyle { alignment = TextAnchor.MiddleCenter, normal = new GUIStyleState { textColor = new Color(0.9f, 0.9f, 0.9f) } };
     }
 
     /// <summary>A width or height request for a layout control (kept, not used).</summary>
@@ -112,21 +105,16 @@ namespace UnityEngine
     public static class GUI
     {
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
         /// <summary>When false, controls are noted as disabled and ignore clicks.</summary>
         public static bool enabled { get; set; } = true;
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static GUISkin skin { get; set; } = new GUISkin();
 
-        public static void Label(Rect position, string text) { GuiRecorder.Note("label", text, null, position); }
         public static void Label(Rect position, string text, GUIStyle style) { GuiRecorder.Note("label", text, null, position); }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { GuiRecorder.Note("label", content.text, null, position); }
 
-        public static bool Button(Rect position, string text) { return GuiRecorder.Button(text, position); }
         public static bool Button(Rect position, string text, GUIStyle style) { return GuiRecorder.Button(text, position); }
         public static bool Button(Rect position, GUIContent content, GUIStyle style) { return GuiRecorder.Button(content.text, position); }
 
-        public static void Box(Rect position, string text) { GuiRecorder.Note("label", text, null, position); }
         public static void DrawTexture(Rect position, Texture image) { }
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) { return scrollPosition; }
@@ -143,26 +131,19 @@ namespace UnityEngine
         public static GUILayoutOption Width(float w) { return new GUILayoutOption("width", w); }
         public static GUILayoutOption Height(float h) { return new GUILayoutOption("height", h); }
 
-        public static void Label(string text, params GUILayoutOption[] options) { GuiRecorder.Note("label", text, null, null); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { GuiRecorder.Note("label", text, null, null); }
 
-        public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(text, null); }
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Button(text, null); }
 
         /// <summary>Returns the opposite value in the frame after a scripted click on it.</summary>
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, text); }
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, text); }
 
         /// <summary>Each cell is noted as a control; a scripted click on a cell returns its index.</summary>
-        public static int Toolbar(int selected, string[] texts, params GUILayoutOption[] options) { return GuiRecorder.Cells("toolbar", selected, texts); }
         public static int Toolbar(int selected, string[] texts, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Cells("toolbar", selected, texts); }
-        public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) { return GuiRecorder.Cells("grid", selected, texts); }
         public static int SelectionGrid(int selected, string[] texts, int xCount, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Cells("grid", selected, texts); }
 
         /// <summary>Returns scripted text (cut to maxLength) in the frame after StandIn.Type.</summary>
-        public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.Field(text, -1); }
         public static string TextField(string text, int maxLength, params GUILayoutOption[] options) { return GuiRecorder.Field(text, maxLength); }
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) { return GuiRecorder.Field(text, -1); }
 
         /// <summary>Returns a scripted value (clamped to the range) in the frame after StandIn.Slide.</summary>
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
@@ -173,7 +154,6 @@ namespace UnityEngine
         public static void BeginArea(Rect screenRect) { }
         public static void EndArea() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }

@@ -27,37 +27,22 @@ namespace UnityEngine
         readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
         readonly HashSet<string> keywords = new HashSet<string>();
 
-        public Shader shader { get; set; }
+        internal readonly Shader shader;
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
-        public Material(Material source)
-        {
-            shader = source.shader; name = source.name;
-            colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
-            textures = new Dictionary<string, Texture>(source.textures);
-            keywords = new HashSet<string>(source.keywords);
-        }
 
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
-        public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
+        public Texture mainTexture { get { return textures.TryGetValue("_MainTex", out Texture t) ? t : null; } set { SetTexture("_MainTex", value); } }
 
         /// <summary>Every property counts as present (the stand-in's shaders take anything).</summary>
         public bool HasProperty(string name) { return true; }
         public void SetColor(string name, Color c) { colors[name] = c; }
-        public Color GetColor(string name) { return colors.TryGetValue(name, out Color c) ? c : Color.white; }
         public void SetFloat(string name, float v) { floats[name] = v; }
-        public float GetFloat(string name) { return floats.TryGetValue(name, out float v) ? v : 0f; }
         public void SetTexture(string name, Texture t) { textures[name] = t; }
-        public Texture GetTexture(string name) { return textures.TryGetValue(name, out Texture t) ? t : null; }
         public void EnableKeyword(string k) { keywords.Add(k); }
-        public void DisableKeyword(string k) { keywords.Remove(k); }
-        public bool IsKeywordEnabled(string k) { return keywords.Contains(k); }
     }
 
     public class Texture : Object
     {
-        public virtual int width { get; protected set; }
-        public virtual int height { get; protected set; }
+        internal int width, height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
     }
@@ -66,7 +51,7 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         readonly Color32[] pixels;
-        public TextureFormat format { get; private set; }
+        internal readonly TextureFormat format;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -79,13 +64,7 @@ namespace UnityEngine
         {
             if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c;
         }
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, width - 1); y = Mathf.Clamp(y, 0, height - 1);
-            return pixels[y * width + x];
-        }
         public void SetPixels32(Color32[] colors) { Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length)); }
-        public Color32[] GetPixels32() { return (Color32[])pixels.Clone(); }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
     }
@@ -103,7 +82,6 @@ namespace UnityEngine
         internal TriangleTree tree;
 
         public Rendering.IndexFormat indexFormat { get; set; } = Rendering.IndexFormat.UInt16;
-        public int vertexCount { get { return verts.Length; } }
 
         /// <summary>A copy of the vertices; setting them also refits the bounds.</summary>
         public Vector3[] vertices
@@ -119,7 +97,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> n) { norms = n.ToArray(); }
         public void SetUVs(int channel, List<Vector2> u) { if (channel == 0) uvs = u.ToArray(); }
         public void SetTriangles(List<int> t, int submesh) { tris = t.ToArray(); version++; }
-        public void SetTriangles(int[] t, int submesh) { tris = (int[])t.Clone(); version++; }
 
         public void Clear()
         {
@@ -158,16 +135,13 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get { return sharedMesh; } set { sharedMesh = value; } }
     }
 
     public class Renderer : Component
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get { return sharedMaterial; } set { sharedMaterial = value; } }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer { }
@@ -218,16 +192,9 @@ namespace UnityEngine
             {
                 case PrimitiveType.Cube: Cube(v, uv, tri); break;
                 case PrimitiveType.Plane: Grid(v, uv, tri, 10, 10f); break;
-                case PrimitiveType.Quad: Grid(v, uv, tri, 1, 1f); break;
                 case PrimitiveType.Sphere: Lathe(v, uv, tri, 12, 8, a => new Vector2(0.5f * Mathf.Sin(a * Mathf.PI), -0.5f * Mathf.Cos(a * Mathf.PI))); break;
                 case PrimitiveType.Cylinder: Lathe(v, uv, tri, 12, 3, a => a < 0.01f ? new Vector2(0f, -1f) : a > 0.99f ? new Vector2(0f, 1f) : new Vector2(0.5f, a < 0.5f ? -1f : 1f)); break;
                 default: Lathe(v, uv, tri, 12, 8, a => Capsule(a)); break;
-            }
-            if (t == PrimitiveType.Quad)
-            {
-                // the quad stands upright, facing -z
-                for (int i = 0; i < v.Count; i++) v[i] = new Vector3(v[i].x, v[i].z, 0f);
-                for (int i = 0; i < tri.Count; i += 3) { int k = tri[i + 1]; tri[i + 1] = tri[i + 2]; tri[i + 2] = k; }
             }
             m = new Mesh { name = t.ToString() };
             m.SetVertices(v); m.SetUVs(0, uv); m.SetTriangles(tri, 0);

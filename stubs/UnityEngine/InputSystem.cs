@@ -10,7 +10,6 @@ namespace UnityEngine.InputSystem
     {
         public bool isPressed { get; internal set; }
         public bool wasPressedThisFrame { get; internal set; }
-        public bool wasReleasedThisFrame { get; internal set; }
     }
 
     public class KeyControl : ButtonControl { }
@@ -55,7 +54,6 @@ namespace UnityEngine.InputSystem
         public KeyControl rightShiftKey { get { return K("rightShift"); } }
         public KeyControl escapeKey { get { return K("escape"); } }
         public KeyControl spaceKey { get { return K("space"); } }
-        public KeyControl enterKey { get { return K("enter"); } }
         public KeyControl f1Key { get { return K("f1"); } }
         public KeyControl f5Key { get { return K("f5"); } }
         public KeyControl f9Key { get { return K("f9"); } }

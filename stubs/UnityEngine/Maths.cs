@@ -18,7 +18,6 @@ namespace UnityEngine
         public static float Exp(float f) { return (float)Math.Exp(f); }
         public static float Pow(float f, float p) { return (float)Math.Pow(f, p); }
         public static float Log(float f) { return (float)Math.Log(f); }
-        public static float Log(float f, float p) { return (float)Math.Log(f, p); }
         public static float Log10(float f) { return (float)Math.Log10(f); }
         public static float Floor(float f) { return (float)Math.Floor(f); }
         public static int FloorToInt(float f) { return (int)Math.Floor(f); }
@@ -160,13 +159,12 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
 
         public static Vector3 zero { get { return new Vector3(0f, 0f, 0f); } }
         public static Vector3 one { get { return new Vector3(1f, 1f, 1f); } }
         public static Vector3 up { get { return new Vector3(0f, 1f, 0f); } }
-        public static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
-        public static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
+        internal static Vector3 forward { get { return new Vector3(0f, 0f, 1f); } }
+        internal static Vector3 right { get { return new Vector3(1f, 0f, 0f); } }
 
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y + z * z); } }
@@ -183,7 +181,7 @@ namespace UnityEngine
         {
             return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
-        public static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
+        internal static float Dot(Vector3 a, Vector3 b) { return a.x * b.x + a.y * b.y + a.z * b.z; }
         public static float Distance(Vector3 a, Vector3 b) { return (a - b).magnitude; }
         /// <summary>Linear blend with t clamped to 0..1.</summary>
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
@@ -295,7 +293,6 @@ namespace UnityEngine
         {
             return Axis(y, 0f, 1f, 0f) * Axis(x, 1f, 0f, 0f) * Axis(z, 0f, 0f, 1f);
         }
-        public static Quaternion Euler(Vector3 e) { return Euler(e.x, e.y, e.z); }
 
         public static Quaternion LookRotation(Vector3 forward) { return LookRotation(forward, Vector3.up); }
         /// <summary>Rotation whose +z is forward and whose +y leans towards up.</summary>
@@ -342,7 +339,7 @@ namespace UnityEngine
             return m > 0f ? new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m) : identity;
         }
 
-        public static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
+        internal static Quaternion Inverse(Quaternion q) { return new Quaternion(-q.x, -q.y, -q.z, q.w); }
 
         /// <summary>Spherical blend along the shorter arc, t clamped to 0..1.</summary>
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -390,9 +387,9 @@ namespace UnityEngine
     {
         public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
-        public static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
+        internal static Matrix4x4 identity { get { return new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f }; } }
 
-        public float this[int r, int c]
+        internal float this[int r, int c]
         {
             get
             {
@@ -490,12 +487,6 @@ namespace UnityEngine
                                m10 * p.x + m11 * p.y + m12 * p.z + m13,
                                m20 * p.x + m21 * p.y + m22 * p.z + m23);
         }
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector3 v = MultiplyPoint3x4(p);
-            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
-            return w != 0f && w != 1f ? v / w : v;
-        }
         public Vector3 MultiplyVector(Vector3 v)
         {
             return new Vector3(m00 * v.x + m01 * v.y + m02 * v.z,
@@ -519,8 +510,6 @@ namespace UnityEngine
         public float y { get { return my; } set { my = value; } }
         public float width { get { return mw; } set { mw = value; } }
         public float height { get { return mh; } set { mh = value; } }
-        public float xMin { get { return mx; } }
-        public float yMin { get { return my; } }
         public float xMax { get { return mx + mw; } }
         public float yMax { get { return my + mh; } }
         public Vector2 center { get { return new Vector2(mx + mw / 2f, my + mh / 2f); } }
@@ -562,7 +551,6 @@ namespace UnityEngine
     {
         public Vector3 origin, direction;
         public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; this.direction = direction.normalized; }
-        public Vector3 GetPoint(float d) { return origin + direction * d; }
         public override string ToString() { return "Origin: " + origin + ", Dir: " + direction; }
     }
 }

@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane }
 
     /// <summary>Base of engine objects: a destroyed object compares equal to null and is false.</summary>
     public class Object
@@ -19,7 +19,6 @@ namespace UnityEngine
         string objName = "";
 
         public virtual string name { get { return objName; } set { objName = value; } }
-        public int GetInstanceID() { return id; }
 
         static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.destroyed; }
         public static bool operator ==(Object a, Object b)
@@ -51,7 +50,6 @@ namespace UnityEngine
             o.id = ++nextId;
             return (T)o;
         }
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
 
         /// <summary>Every live component (or game object) of type T whose object is active.</summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
@@ -82,7 +80,7 @@ namespace UnityEngine
         public Transform transform { get; private set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf { get { return active; } }
-        public bool activeInHierarchy
+        internal bool activeInHierarchy
         {
             get { return active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); }
         }
@@ -153,12 +151,6 @@ namespace UnityEngine
             result.Clear();
             Collect(transform, includeInactive, result);
         }
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            List<T> l = new List<T>();
-            Collect(transform, includeInactive, l);
-            return l.ToArray();
-        }
         static void Collect<T>(Transform t, bool includeInactive, List<T> result)
         {
             if (t.destroyed || (!includeInactive && !t.gameObject.activeInHierarchy)) return;
@@ -170,7 +162,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled { get { return enabled && !destroyed && gameObject.activeInHierarchy; } }
+        internal bool isActiveAndEnabled { get { return enabled && !destroyed && gameObject.activeInHierarchy; } }
     }
 
     /// <summary>Base of game scripts; Awake, Start, Update, LateUpdate, OnGUI and OnDestroy are found by reflection.</summary>
@@ -197,7 +189,7 @@ namespace UnityEngine
         public Transform parent { get { return par; } set { SetParent(value, true); } }
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
-        public IEnumerator GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
+        IEnumerator IEnumerable.GetEnumerator() { return new List<Transform>(children).GetEnumerator(); }
 
         public Vector3 position
         {
@@ -209,7 +201,7 @@ namespace UnityEngine
             get { return par == null ? lr : par.rotation * lr; }
             set { lr = par == null ? value : Quaternion.Inverse(par.rotation) * value; }
         }
-        public Vector3 lossyScale
+        internal Vector3 lossyScale
         {
             get
             {
@@ -218,9 +210,6 @@ namespace UnityEngine
                 return new Vector3(p.x * ls.x, p.y * ls.y, p.z * ls.z);
             }
         }
-        public Vector3 forward { get { return rotation * Vector3.forward; } }
-        public Vector3 up { get { return rotation * Vector3.up; } }
-        public Vector3 right { get { return rotation * Vector3.right; } }
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -232,7 +221,6 @@ namespace UnityEngine
         }
         public Matrix4x4 worldToLocalMatrix { get { return localToWorldMatrix.inverse; } }
 
-        public void SetParent(Transform p) { SetParent(p, true); }
         /// <summary>Moves under p; with worldPositionStays the world position, rotation and scale are kept.</summary>
         public void SetParent(Transform p, bool worldPositionStays)
         {

@@ -15,11 +15,6 @@ namespace UnityEngine
         public ShapeModule shape { get; private set; } = new ShapeModule();
         public ColorOverLifetimeModule colorOverLifetime { get; private set; } = new ColorOverLifetimeModule();
         public SizeOverLifetimeModule sizeOverLifetime { get; private set; } = new SizeOverLifetimeModule();
-        public bool isPlaying { get; private set; } = true;
-
-        public void Play() { isPlaying = true; }
-        public void Stop() { isPlaying = false; }
-
         // A copied system gets its own modules.
         internal void CopyModules()
         {
@@ -74,7 +69,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constantMax = constant; curveMultiplier = constant; curve = null; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; curveMultiplier = 1f; curve = null; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) { constantMin = constantMax = curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get { return constantMax; } }
             public static implicit operator MinMaxCurve(float constant) { return new MinMaxCurve(constant); }
         }
 
@@ -116,33 +110,13 @@ namespace UnityEngine
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
     }
 
-    public struct Keyframe
-    {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
-    }
-
+    /// <summary>Keeps its (time, value) keys.</summary>
     public class AnimationCurve
     {
-        public Keyframe[] keys { get; set; }
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        internal float[] times, values;
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        }
-        /// <summary>Piecewise-linear value at time t (held flat outside the keys).</summary>
-        public float Evaluate(float t)
-        {
-            if (keys.Length == 0) return 0f;
-            if (t <= keys[0].time) return keys[0].value;
-            for (int i = 1; i < keys.Length; i++)
-                if (t <= keys[i].time)
-                {
-                    float span = keys[i].time - keys[i - 1].time;
-                    float k = span > 0f ? (t - keys[i - 1].time) / span : 1f;
-                    return keys[i - 1].value + (keys[i].value - keys[i - 1].value) * k;
-                }
-            return keys[keys.Length - 1].value;
+            return new AnimationCurve { times = new[] { timeStart, timeEnd }, values = new[] { valueStart, valueEnd } };
         }
     }
 }

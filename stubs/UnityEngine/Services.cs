@@ -15,7 +15,6 @@ namespace UnityEngine
         public static float unscaledDeltaTime { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>Key/value preferences kept in a file under Application.persistentDataPath.</summary>
@@ -71,19 +70,16 @@ namespace UnityEngine
             string v = Get(key);
             return v != null && v[0] == 'f' ? float.Parse(v.Substring(1), CultureInfo.InvariantCulture) : defaultValue;
         }
-        public static float GetFloat(string key) { return GetFloat(key, 0f); }
         public static int GetInt(string key, int defaultValue)
         {
             string v = Get(key);
             return v != null && v[0] == 'i' ? int.Parse(v.Substring(1), CultureInfo.InvariantCulture) : defaultValue;
         }
-        public static int GetInt(string key) { return GetInt(key, 0); }
         public static string GetString(string key, string defaultValue)
         {
             string v = Get(key);
             return v != null && v[0] == 's' ? v.Substring(1) : defaultValue;
         }
-        public static string GetString(string key) { return GetString(key, ""); }
 
         /// <summary>Writes all values to the file.</summary>
         public static void Save()
@@ -136,11 +132,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.Error.WriteLine(message); }
-        public static void LogWarning(object message) { Console.Error.WriteLine("Warning: " + message); }
         /// <summary>Writes to standard error.</summary>
         public static void LogError(object message) { Console.Error.WriteLine("Error: " + message); }
-        public static void LogException(Exception e) { Console.Error.WriteLine(e); }
+        internal static void LogException(Exception e) { Console.Error.WriteLine(e); }
     }
 
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
@@ -167,10 +161,6 @@ namespace UnityEngine
         {
             width = w; height = h; fullScreenMode = mode;
         }
-        public static void SetResolution(int w, int h, bool full)
-        {
-            SetResolution(w, h, full ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
-        }
     }
 
     public static class QualitySettings
@@ -179,6 +169,5 @@ namespace UnityEngine
         static int level = 3;
         public static int GetQualityLevel() { return level; }
         public static void SetQualityLevel(int index, bool applyExpensiveChanges) { level = Mathf.Clamp(index, 0, names.Length - 1); }
-        public static void SetQualityLevel(int index) { SetQualityLevel(index, true); }
     }
 }

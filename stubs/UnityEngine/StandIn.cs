@@ -63,7 +63,6 @@ namespace UnityEngine
         public static void RunFrame(float dt)
         {
             Frame++;
-            Time.frameCount = Frame;
             Time.deltaTime = Time.unscaledDeltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
@@ -248,7 +247,6 @@ namespace UnityEngine
             m.position.value = m.delta.value = m.scroll.value = Vector2.zero;
             mouseDelta = Vector2.zero;
             Frame = 0;
-            Time.frameCount = 0;
             Time.deltaTime = Time.unscaledDeltaTime = Time.time = Time.unscaledTime = 0f;
             Event.current = new Event { type = EventType.Layout };
             Application.quitRequested = false;

@@ -71,12 +71,18 @@ public static class Play
     public static void LeftClickTile(int x, int y) { Tile(x, y); StandIn.MouseClick(0); Frames(2); }
     public static void RightClickTile(int x, int y) { Tile(x, y); StandIn.MouseClick(1); Frames(3); }
 
-    /// <summary>Runs whole months through the game's own clock (speed 4 until the month count grows).</summary>
+    /// <summary>
+    /// Runs whole months through the game's own clock (speed 4 until the month count grows); an
+    /// event that pauses the game waits in its queue while the clock goes on.
+    /// </summary>
     public static void Months(int n)
     {
         int target = W.month + n;
-        GM.SetSpeed(4);
-        for (int i = 0; i < 100000 && W.month < target; i++) StandIn.RunFrame(0.05f);
+        for (int i = 0; i < 100000 && W.month < target; i++)
+        {
+            if (GM.speed != 4) GM.SetSpeed(4);
+            StandIn.RunFrame(0.05f);
+        }
         GM.SetSpeed(0);
         Frames(1);
         Assert.True(W.month >= target);
