@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's Input System: a keyboard and a mouse whose state is set from
-// outside (StandIn.Key, StandIn.MouseTo, StandIn.MouseClick). Nothing is read from real devices.
+// outside (StandIn.Key, StandIn.MouseTo, StandIn.MouseClick). It draws nothing and reads no real device.
 using System;
 using System.Collections.Generic;
 

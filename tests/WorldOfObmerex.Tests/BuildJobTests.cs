@@ -152,7 +152,7 @@ public class BuildJobTests
         Assert.Equal("Здание ещё строится", Play.GM.Exec(Command.Make(Op.Upgrade, t.x, t.y)));
         Play.W.Demolish(site);
         Building b = Play.W.PlaceBuilding(d, t.x, t.y, c, true, 3);
-        Play.Frames(2);
+        Play.LeftClickTile(t.x, t.y);
         Assert.True(Play.Shows("Нужна технология: Промышленная революция"));
         b.level = 1;
         c.stock[Res.Money] = 10;

@@ -315,12 +315,14 @@ public class NetJobTests : IDisposable
                 if (Play.W.map.owner[Play.W.map.Idx(x, y)] == 1 && Play.W.CanPlace(farm, x, y, hc) == null && Play.W.MissingFor(hc, farm) == null) { bx = x; by = y; }
         Assert.True(bx >= 0);
         int blds = hc.buildings.Count;
+        float grain = hc.stock[Res.Grain];
         t.Send(Command.Make(Op.Build, bx, by, 0, 0, "farm"));
         Until(() => t.cmds == 4, "the commands back on the client");
         Assert.Same(tech, hc.researching);
         Assert.Same(tech, t.w.countries[1].researching);
         Assert.Equal(blds + 1, hc.buildings.Count);
         Assert.Equal(blds + 1, t.w.countries[1].buildings.Count);
+        Assert.True(hc.stock[Res.Grain] > grain && hc.stock[Res.Grain] == t.w.countries[1].stock[Res.Grain]);
         Assert.True(Play.W.diplo.rel[1, 2] > 0 && Play.W.diplo.rel[1, 2] == t.w.diplo.rel[1, 2]);
         Assert.Equal(Commands.Hash(Play.W), Commands.Hash(t.w));
 

@@ -78,6 +78,8 @@ public class SaveJobTests
         Play.Click("Меню");
         Play.Click("В главное меню");
         Play.Click("Играть");
+        StandIn.RunFrame(2f);                                       // the save rows are read every 2 s
+        Play.Frames(1);
         Assert.True(Play.Shows(p.name + ", 01.1800"));
         Play.Click("Загрузить игру");
         Assert.True(Play.GM.playing);
@@ -107,6 +109,8 @@ public class SaveJobTests
         Play.Click("Меню");
         Play.Click("В главное меню");
         Play.Click("Играть");
+        StandIn.RunFrame(2f);                                       // the save rows are read every 2 s
+        Play.Frames(1);
         Play.Click("Удалить");
         Assert.True(Play.Shows("Точно?"));
         StandIn.RunFrame(5f);                                       // the question lapses after 4 s
@@ -198,7 +202,7 @@ public class SaveJobTests
     {
         Play.Game(1234, true);
         Assert.True(Play.Shows("Добро пожаловать!"));
-        Assert.True(Play.Shows("1/16"));
+        Assert.True(Play.Shows("1/17"));
         Play.Click("Далее");
         Assert.True(Play.Shows("Камера"));
         StandIn.MouseTo(new Vector2(640f, 360f));
@@ -212,12 +216,12 @@ public class SaveJobTests
         Play.Key("space");
         Play.Frames(75);
         Assert.True(Play.Shows("Строительство"));
-        Assert.True(Play.Shows("5/16"));
+        Assert.True(Play.Shows("5/17"));
         Play.Click("Назад");
-        Assert.True(Play.Shows("4/16"));
+        Assert.True(Play.Shows("4/17"));
         Play.Click("Пропустить");
         Play.Click("X");
-        Assert.False(Play.Shows("5/16"));
+        Assert.False(Play.Shows("5/17"));
         Play.Key("f1");
         Assert.True(Play.Shows("Добро пожаловать!"));
         Play.Click("?");
