@@ -456,7 +456,7 @@ namespace WorldOfObmerex
                     for (int yy = -d; yy <= d && !found; yy++)
                         for (int xx = -d; xx <= d; xx++)
                             if (CanEnter(w, u.owner, u.tx + xx, u.ty + yy)) { u.tx += xx; u.ty += yy; found = true; break; }
-                if (!found) return;
+                if (!found) { u.tx = u.ty = -1; u.targetCity = null; u.order = Order.Hold; return; }
             }
             // The step cost is evaluated per unit, so foreign tiles cost 1.4 times more for this
             // owner.
@@ -1409,7 +1409,7 @@ namespace WorldOfObmerex
             return best < float.MaxValue;
         }
 
-        /// <summary>Приказ кораблю: цель-суша → патруль этого района (выбор станции); цель-море → туда по воде.</summary>
+        /// <summary>Приказ кораблю: цель-суша → обстрел с ближайшей воды (выбор станции); цель-море → туда по воде.</summary>
         public static string SetSeaOrder(World w, MilUnit u, int tx, int ty)
         {
             MapData map = w.map;
@@ -1425,10 +1425,10 @@ namespace WorldOfObmerex
                 path = Pathfinder.Find(map, u.x, u.y, gx, gy, (x, y) => map.IsWater(x, y) ? 1f : -1f, true);
                 if (path == null) return "Туда нет морского пути";
             }
-            u.order   = land ? Order.Patrol : Order.Move;
+            u.order   = land ? Order.Attack : Order.Move;
             u.tx = gx; u.ty = gy;
             // The anchor holds the land target for Bombard. Sea moves clear it.
-            u.ax = land ? tx : -1; u.ay = land ? ty : -1;    // точка района патруля
+            u.ax = land ? tx : -1; u.ay = land ? ty : -1;    // цель обстрела
             u.path    = path != null && path.Count >= 2 ? path : null;
             u.pathIdx = 1;
             u.carry   = 0;

@@ -108,6 +108,12 @@ public class BuildJobTests
         Assert.Contains(StandIn.Controls, k => !k.Enabled && k.Text.Contains("Нужна технология:"));
         BuildingDef locked = BuildingDB.All.First(d => !Play.W.Unlocked(c, d));
         Assert.Equal(Play.W.LockReason(c, locked), Play.GM.Exec(Command.Make(Op.Build, c.capital.x, c.capital.y, 0, 0, locked.id)));
+        var m = Play.W.map;
+        int foreign = Enumerable.Range(0, m.W * m.H).First(i => m.owner[i] >= 0 && m.owner[i] != c.id && !m.IsWater(i % m.W, i / m.W));
+        Assert.Equal("Это не ваша территория", Play.GM.Exec(Command.Make(Op.Build, foreign % m.W, foreign / m.W, 0, 0, "house")));
+        int far = Enumerable.Range(0, m.W * m.H).First(i => m.owner[i] == c.id && !m.IsWater(i % m.W, i / m.W) && m.building[i] == null
+            && m.cityArea[i] == null && Play.W.NearestCity(i % m.W, i / m.W, c, 4) == null && m.Slope(i % m.W, i / m.W) <= MapData.MaxBuildSlope);
+        Assert.Equal("Нужно строить рядом с городом", Play.GM.Exec(Command.Make(Op.Build, far % m.W, far / m.W, 0, 0, "house")));
         Play.Click("Жильё");
         Play.Click("Жилой дом");
         Building farm = c.buildings.First(b => b.def.id == "farm");
@@ -133,6 +139,7 @@ public class BuildJobTests
         Assert.True(b.upgrading);
         Assert.Equal(money - Play.W.UpgradeCost(c, b), c.stock[Res.Money]);
         Assert.True(Play.Shows("идёт улучшение: 0 / 3 мес."));
+        Assert.Equal("Улучшение уже идёт", Play.GM.Exec(Command.Make(Op.Upgrade, b.x, b.y)));
         Play.Months(3);
         Assert.Equal(2, b.level);
         Assert.True(Play.Shows("уровень 2 из 9"));

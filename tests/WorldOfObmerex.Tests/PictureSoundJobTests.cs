@@ -115,6 +115,7 @@ public class PictureSoundJobTests
     public void J66_UnitTokensFollowTheirUnits()
     {
         Country p = Play.Game();
+        Play.Frames(60);                                            // the camera settles over the capital
         MilUnit u = p.mil.units[0];
         GameObject token = GameObject.Find(u.name);
         int x0 = u.x, y0 = u.y;
