@@ -81,7 +81,9 @@ public static class Player
             {
                 string[] q = arg.Split(' ');
                 var map = GameManager.I.world.map;
-                Vector3 s = Camera.main.WorldToScreenPoint(map.Center(int.Parse(q[0]), int.Parse(q[1])));
+                int x = int.Parse(q[0]), y = int.Parse(q[1]);
+                // The map's mesh, which the mouse's ray hits, lies at the tile's height (the sea bed under water).
+                Vector3 s = Camera.main.WorldToScreenPoint(new Vector3((x + 0.5f) * MapData.TileSize, map.TileY(x, y), (y + 0.5f) * MapData.TileSize));
                 StandIn.MouseTo(new Vector2(s.x, s.y));
                 return 0;
             }
