@@ -1,8 +1,9 @@
 // Stands in for the Unity engine's player: it does the engine's part of starting the game and no
 // more. It creates the scene's one object with GameManager (every other object is created by the
 // game itself), runs the stand-in's frames at 60 a second of real time until Application.Quit or
-// the end of its input, and carries out typed commands between frames. Nothing is drawn: the
-// IMGUI interface is printed as a numbered text list by `screen`.
+// the end of its input, and carries out typed commands between frames; when it stops, it saves
+// the preferences, as the engine's player does at exit. Nothing is drawn: the IMGUI interface is
+// printed as a numbered text list by `screen`.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -44,6 +45,7 @@ public static class Player
             if (wait < 0) break;
             waitUntil = clock.Elapsed.TotalSeconds + wait;
         }
+        PlayerPrefs.Save();
     }
 
     /// <summary>Carries out one command; returns seconds to wait after it, or -1 to quit.</summary>
@@ -89,6 +91,9 @@ public static class Player
             }
             case "lclick": StandIn.MouseClick(0); return 0;
             case "rclick": StandIn.MouseClick(1); return 0;
+            case "down": StandIn.MouseDown(Button(arg)); return 0;
+            case "up": StandIn.MouseUp(Button(arg)); return 0;
+            case "scroll": StandIn.Scroll(float.Parse(arg, CultureInfo.InvariantCulture)); return 0;
             case "wait": return double.Parse(arg, CultureInfo.InvariantCulture);
             case "quit": return -1;
         }
@@ -97,4 +102,6 @@ public static class Player
     }
 
     static int Num(string s) { return int.Parse(s.TrimStart('#')); }
+
+    static int Button(string name) { return name == "right" ? 1 : name == "middle" ? 2 : 0; }
 }

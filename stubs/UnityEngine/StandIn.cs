@@ -40,6 +40,7 @@ namespace UnityEngine
 
         static readonly List<PendingInput> pending = new List<PendingInput>();
         static readonly List<KeyControl> pressedKeys = new List<KeyControl>();
+        static readonly HashSet<ButtonControl> heldButtons = new HashSet<ButtonControl>();
         static Vector2 mouseDelta;
 
         /// <summary>Frames run so far.</summary>
@@ -58,7 +59,7 @@ namespace UnityEngine
         /// Runs one frame of dt seconds: time advances; new behaviours get Start; then Update,
         /// LateUpdate and OnGUI (a Layout and an event pass per scripted GUI input, then Layout and
         /// Repaint, whose controls become the screen); then the deferred destroys; then this frame's
-        /// key and mouse presses are released.
+        /// key and mouse presses are released, but for the mouse buttons held down (MouseDown).
         /// </summary>
         public static void RunFrame(float dt)
         {
@@ -85,7 +86,7 @@ namespace UnityEngine
             foreach (KeyControl k in pressedKeys) { k.isPressed = false; k.wasPressedThisFrame = false; }
             pressedKeys.Clear();
             Mouse m = Mouse.current;
-            foreach (ButtonControl b in new[] { m.leftButton, m.rightButton, m.middleButton }) { b.isPressed = false; b.wasPressedThisFrame = false; }
+            foreach (ButtonControl b in new[] { m.leftButton, m.rightButton, m.middleButton }) { b.isPressed = heldButtons.Contains(b); b.wasPressedThisFrame = false; }
             m.delta.value = Vector2.zero;
             m.scroll.value = Vector2.zero;
         }
@@ -221,10 +222,34 @@ namespace UnityEngine
         /// <summary>Presses mouse button 0 (left), 1 (right) or 2 (middle) for the next frame, and sends a GUI MouseDown there.</summary>
         public static void MouseClick(int button)
         {
-            Mouse m = Mouse.current;
-            ButtonControl b = button == 0 ? m.leftButton : button == 1 ? m.rightButton : m.middleButton;
+            ButtonControl b = Button(button);
             b.isPressed = b.wasPressedThisFrame = true;
             pending.Add(new PendingInput { eventType = EventType.MouseDown, button = button });
+        }
+
+        /// <summary>
+        /// Presses a mouse button as MouseClick does, but it stays held frame after frame (isPressed)
+        /// until MouseUp; mouse moves in between are seen as a drag.
+        /// </summary>
+        public static void MouseDown(int button)
+        {
+            MouseClick(button);
+            heldButtons.Add(Button(button));
+        }
+
+        /// <summary>Lets a held mouse button go: the next frame sees it released.</summary>
+        public static void MouseUp(int button)
+        {
+            ButtonControl b = Button(button);
+            heldButtons.Remove(b);
+            // A press that no frame has seen yet still lasts its one frame, as a click.
+            if (!b.wasPressedThisFrame) b.isPressed = false;
+        }
+
+        static ButtonControl Button(int button)
+        {
+            Mouse m = Mouse.current;
+            return button == 0 ? m.leftButton : button == 1 ? m.rightButton : m.middleButton;
         }
 
         /// <summary>Turns the mouse wheel for the next frame (+1 a notch away from the user).</summary>
@@ -244,6 +269,7 @@ namespace UnityEngine
             pressedKeys.Clear();
             Mouse m = Mouse.current;
             foreach (ButtonControl b in new[] { m.leftButton, m.rightButton, m.middleButton }) { b.isPressed = false; b.wasPressedThisFrame = false; }
+            heldButtons.Clear();
             m.position.value = m.delta.value = m.scroll.value = Vector2.zero;
             mouseDelta = Vector2.zero;
             Frame = 0;

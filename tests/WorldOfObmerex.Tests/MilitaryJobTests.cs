@@ -1,7 +1,5 @@
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using WorldOfObmerex;
 using Xunit;
 
@@ -116,18 +114,10 @@ public class MilitaryJobTests
     static void Drag(int x0, int y0, int x1, int y1)
     {
         Aim(x0, y0);
-        StandIn.MouseClick(0);
+        StandIn.MouseDown(0);
         Play.Frames(1);
-        Vector3 a = Camera.main.WorldToScreenPoint(Play.W.map.Center(x0, y0));
-        Vector3 b = Camera.main.WorldToScreenPoint(Play.W.map.Center(x1, y1));
-        // The stand-in releases buttons after each frame and has no drag: hold the left button by hand.
-        PropertyInfo held = typeof(ButtonControl).GetProperty("isPressed");
-        for (int i = 1; i <= 4; i++)
-        {
-            held.SetValue(Mouse.current.leftButton, true);
-            StandIn.MouseTo(new Vector2(a.x + (b.x - a.x) * i / 4f, a.y + (b.y - a.y) * i / 4f));
-            Play.Frames(1);
-        }
+        Aim(x1, y1);
+        StandIn.MouseUp(0);
         Play.Frames(2);
     }
 

@@ -30,9 +30,12 @@ public class PictureSoundJobTests
         Play.Frames(30);
         Assert.True(cam.distance > dist * 1.2f);
         yaw = cam.yaw;
-        StandIn.MouseTo(new Vector2(700f, 340f));                   // a right-button drag orbits
-        StandIn.MouseClick(1);
-        Play.Frames(2);
+        StandIn.MouseDown(1);                                       // a right-button drag orbits
+        Play.Frames(1);
+        StandIn.MouseTo(new Vector2(700f, 340f));
+        Play.Frames(1);
+        StandIn.MouseUp(1);
+        Play.Frames(1);
         Assert.Equal(yaw + 15f, cam.yaw, 2);
         Assert.Equal(pitch + 4f, cam.pitch, 2);
         StandIn.MouseTo(new Vector2(1182f, 98f));                   // the minimap's centre
