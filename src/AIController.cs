@@ -20,9 +20,10 @@ namespace WorldOfObmerex {
                 int builds = 1 + Mathf.Clamp(Mathf.FloorToInt(c.stock[Res.Money] / 5000f), 0, 3);
                 for (int i = 0; i < builds; i++) Build(w, c);
             }
-            // Diplomacy runs once a year per country. The id * 5 offset staggers countries across
-            // months.
-            if ((w.month + c.id * 5) % 12 == 0) Diplo(w, c);
+            // Diplomacy runs once a year per country. The id * 7 offset staggers countries across
+            // months and, as 7 leaves 1 over 3, always falls on one of this country's planning
+            // months above.
+            if ((w.month + c.id * 7) % 12 == 0) Diplo(w, c);
         }
 
         static void Budget(Country c) {

@@ -148,7 +148,8 @@ namespace WorldOfObmerex
                     got += use * nu;
                 }
             }
-            c.foodSat = Mathf.Clamp01(got / need);
+            // Fed within the top-up's tolerance counts as fed in full.
+            c.foodSat = got >= need - 0.001f ? 1f : Mathf.Clamp01(got / need);
             c.foodVariety = diverse;
         }
 

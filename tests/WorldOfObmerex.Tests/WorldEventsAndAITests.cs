@@ -177,6 +177,68 @@ public class WorldEventsAndAITests
     }
 
     [Fact]
+    public void J46_WarAfterYearsOfPeace_BothSidesAttackAndTakeLand_AWornOutRetreatGetsOrders()
+    {
+        World w = NewWorld(6);
+        for (int m = 0; m < 24; m++) w.Tick();
+        Country a = w.countries[0], b = Neighbour(w, a);
+        int[] owner = (int[])w.map.owner.Clone();
+        w.diplo.DeclareWar(a, b);
+        bool aAttacks = false, bAttacks = false;
+        for (int m = 0; m < 36; m++)
+        {
+            w.Tick();
+            aAttacks |= a.mil.units.Any(u => !u.dead && u.order == Order.Attack);
+            bAttacks |= b.mil.units.Any(u => !u.dead && u.order == Order.Attack);
+        }
+        Assert.True(aAttacks && bAttacks, "attacks: " + aAttacks + ", " + bAttacks);
+        Assert.Contains(Enumerable.Range(0, owner.Length), i => owner[i] != w.map.owner[i] && (owner[i] == a.id || owner[i] == b.id));
+
+        // Back from a retreat at 30% with no reservists to fill up: it can't recover, so it is idle.
+        MilUnit worn = a.mil.units.First(u => !u.dead && u.IsLand && u.order != Order.DefendCity);
+        Military.SetOrder(w, worn, Order.Retreat, -1, -1);
+        worn.path = null;
+        worn.strength = 0.3f;
+        a.mil.reservists = 0f;
+        w.Tick();
+        Assert.NotEqual(Order.Retreat, worn.order);
+    }
+
+    [Fact]
+    public void J19_EveryComputerCountryMakesTheFriendlyPlayerAnOfferWithinTenYears()
+    {
+        World w = NewWorld();
+        Country p = w.countries[0];
+        p.isPlayer = true;
+        w.player = p;
+        foreach (Country c in w.countries) if (c != p) w.diplo.AddRel(c, p, 50f);
+        var from = new HashSet<Country>();
+        for (int m = 0; m < 120; m++)
+        {
+            w.Tick();
+            foreach (Offer o in w.diplo.offers) from.Add(o.from);
+        }
+        Assert.All(w.countries.Where(c => c != p), c => Assert.Contains(c, from));
+    }
+
+    [Fact]
+    public void ComputerCountryFedInFull_HasFoodSatOne_AndBuildsNoFarmForFood()
+    {
+        World w = NewWorld();
+        for (int m = 0; m < 60; m++)
+        {
+            int[] farms = w.countries.Select(c => c.Count("farm")).ToArray();
+            w.Tick();
+            foreach (Country c in w.countries)
+                if (Economy.FoodStock(c) > c.population / 1000f * 6f)
+                {
+                    Assert.Equal(1f, c.foodSat);
+                    Assert.Equal(farms[c.id], c.Count("farm"));
+                }
+        }
+    }
+
+    [Fact]
     public void J46_ComputerCountriesKeepTheirStartingArmyInPeace_EvenOnEasyAndOutOfMoney()
     {
         World w = NewWorld(7, 0);

@@ -289,6 +289,21 @@ public class WorldTests
     }
 
     [Fact]
+    public void Tick_AGoodsContractsDeliveryStaysInTheMonthsFlows()
+    {
+        World w = NewWorld();
+        Country p = w.player, b = w.countries[1];
+        p.stock[Res.IronOre] = 100f;
+        Command cmd = Command.Make(Op.ProposeGoods, b.id, (int)Res.IronOre, 1, 120, "", 10f, w.diplo.MarketValue(Res.IronOre, 10f));
+        cmd.c = p.id;
+        Assert.StartsWith(b.name + " соглашается", Commands.Exec(w, cmd));
+        w.Tick();
+        // Nobody mines ore at the start: the month's flows are the delivery alone.
+        Assert.Equal(10f, b.prod[(int)Res.IronOre], 3);
+        Assert.Equal(10f, p.cons[(int)Res.IronOre], 3);
+    }
+
+    [Fact]
     public void Save_ThenLoad_GivesTheSameHashAfterTheSameMonths()
     {
         string dir = Path.Combine(Path.GetTempPath(), "woo-worldtests-" + Guid.NewGuid().ToString("N"));
