@@ -302,12 +302,14 @@ public class BuildJobTests
     }
 
     [Fact]
-    public void J13_ClaimsNoOnesLandAtTheBorder()
+    public void J13_ClaimsLandTheMapLeftToNoOne()
     {
         Country c = Play.Game();
+        var m = Play.W.map;
+        int free = Enumerable.Range(0, m.W * m.H).First(i => m.owner[i] < 0 && !m.IsWater(i % m.W, i / m.W));
+        Vector2Int t = new Vector2Int(free % m.W, free / m.W);
+        Play.GM.cam.Focus(m.Center(t.x, t.y));
         JobsEcon.Settle();
-        Vector2Int t = JobsEcon.Site(c, "house");
-        Play.W.TransferTile(t.x, t.y, null);
         int tiles = c.tiles;
         float money = c.stock[Res.Money];
         Play.Key("b");

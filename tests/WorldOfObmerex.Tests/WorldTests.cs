@@ -219,8 +219,6 @@ public class WorldTests
         Assert.Equal("Здесь нельзя", Exec(w, Op.Claim, water.x, water.y));
         Assert.Equal("Это уже ваша земля", Exec(w, Op.Claim, own.x, own.y));
         Assert.Equal("Земля принадлежит другой стране", Exec(w, Op.Claim, f.x, f.y));
-        w.TransferTile(f.x, f.y, null);   // land left to no one, far from our border
-        Assert.Equal("Можно присоединить только землю у вашей границы", Exec(w, Op.Claim, f.x, f.y));
         w.TransferTile(own.x, own.y, null);
         int tiles = c.tiles;
         float money = c.stock[Res.Money];
