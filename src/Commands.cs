@@ -199,7 +199,7 @@ namespace WorldOfObmerex
                         tradeLimit = (cmd.i[2] & 4) != 0,
                         alliance = (cmd.i[2] & 8) != 0
                     };
-                    if (t.isPlayer) return HumanOffer(w, c, t, 2);
+                    if (t.isPlayer) return HumanOffer(w, c, t, 2, terms);
                     return dp.ProposePeace(c, t, terms);
                 }
                 case Op.AcceptOffer:
@@ -383,9 +383,9 @@ namespace WorldOfObmerex
             return null;
         }
 
-        private static string HumanOffer(World w, Country from, Country to, int kind)
+        private static string HumanOffer(World w, Country from, Country to, int kind, PeaceTerms terms = null)
         {
-            w.diplo.AddOffer(from, kind, to);
+            w.diplo.AddOffer(from, kind, to, terms);
             return "Предложение отправлено игроку страны " + to.name;
         }
 

@@ -537,12 +537,12 @@ namespace WorldOfObmerex
             if (b.isPlayer && b != a) w.Notify(b, msg, kind);
         }
 
-        public void AddOffer(Country from, int kind, Country to)
+        public void AddOffer(Country from, int kind, Country to, PeaceTerms terms = null)
         {
             // Offers go only to the player; between AI countries nothing is proposed.
             if (to == null || !to.isPlayer) return; // ИИ между собой не договариваются
             foreach (Offer o in offers) if (o.from == from && o.kind == kind && To(o) == to) return;
-            Offer o2 = new Offer { from = from, kind = kind, expires = w.month + 12, to = to };
+            Offer o2 = new Offer { from = from, kind = kind, expires = w.month + 12, to = to, terms = terms };
             offers.Add(o2);
             w.Notify(to, from.name + " " + o2.Text + " (см. «Дипломатия»)", 0);
         }
@@ -569,6 +569,7 @@ namespace WorldOfObmerex
                 if (o.fromPays) StartDeal(o.from, to, o.monthly, o.months);
                 else StartDeal(to, o.from, o.monthly, o.months);
             }
+            else if (o.terms != null) ApplyPeace(o.from, to, o.terms);
             else MakePeace(to, o.from);
         }
 

@@ -271,6 +271,7 @@ namespace WorldOfObmerex
             // This hook is static, so each new world replaces the previous one's handler.
             WorldEvents.onDepositFound = (x, y) => mapR.AddDeposit(x, y);
             events.Clear();
+            speedBeforeEvent = -1;
             selUnits.Clear();
             if (audioFx != null) audioFx.Attach(world);
             world.onRouteCreated = r => transport.AddRoute(r);

@@ -108,7 +108,7 @@ namespace WorldOfObmerex
                 int yes = 0, no = 0;
                 // The count covers AI countries only; the player's own vote is not included in
                 // these totals.
-                foreach (var x in W.countries) if (x.alive && !x.isPlayer) { if (pv.votes[x.id] > 0) yes++; else if (pv.votes[x.id] < 0) no++; }
+                foreach (var x in W.countries) if (x.alive && !x.isPlayer && x.id < pv.votes.Length) { if (pv.votes[x.id] > 0) yes++; else if (pv.votes[x.id] < 0) no++; }
                 GUILayout.Label("  другие страны: за " + yes + ", против " + no, small);
                 GUILayout.EndHorizontal();
             }

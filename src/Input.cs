@@ -93,7 +93,7 @@ namespace WorldOfObmerex
 
     public static class SaveSystem
     {
-        const int Version = 9;           // v9: кулдаун шпионажа; v7: у стран свой стиль —
+        const int Version = 10;          // v10: условия мира в предложении; v9: кулдаун шпионажа; v7: у стран свой стиль —
                                          // старые сейвы получают детерминированный из зерна.
         const int OldestVersion = 4;
         const string Magic = "WOS-SAVE";

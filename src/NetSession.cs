@@ -41,6 +41,7 @@ namespace WorldOfObmerex
         private volatile bool connecting;
         private volatile string connectError;
         private TcpClient pendingClient;
+        private volatile int joinAttempt;  // растёт при каждом Stop: опоздавшее подключение закрывается
         private string joinName;
 
         /// <summary>Игроки в лобби.</summary>
@@ -124,26 +125,28 @@ namespace WorldOfObmerex
             connecting = true;
             connectError = null;
             status = "Подключение к " + ip + ":" + port + "…";
+            int attempt = joinAttempt;
             new Thread(delegate ()
                 {
+                    TcpClient c = null;
                     try
                     {
-                        TcpClient c = new TcpClient();
+                        c = new TcpClient();
                         // Таймаут: BeginConnect на заблокированный фаерволом адрес на той же Wi-Fi
                         // зависает без отказа — игра стояла бы в «Подключение…» вечно.
                         IAsyncResult ar = c.BeginConnect(ip, port, null, null);
                         if (!ar.AsyncWaitHandle.WaitOne(6000))
                         {
                             c.Close();
-                            connectError = "Хост не отвечает (проверьте адрес, порт и брандмауэр)";
+                            if (attempt == joinAttempt) connectError = "Хост не отвечает (проверьте адрес, порт и брандмауэр)";
                         }
                         else
                         {
                             c.EndConnect(ar);
-                            pendingClient = c;
+                            lock (peers) { if (attempt == joinAttempt) pendingClient = c; else c.Close(); }
                         }
                     }
-                    catch (Exception e) { connectError = "Не удалось подключиться: " + e.Message; }
+                    catch (Exception e) { if (c != null) c.Close(); if (attempt == joinAttempt) connectError = "Не удалось подключиться: " + e.Message; }
                     connecting = false;
                 })
             { IsBackground = true }.Start();
@@ -166,6 +169,8 @@ namespace WorldOfObmerex
                     p.Close();
                 }
                 peers.Clear();
+                joinAttempt++;
+                if (pendingClient != null) { pendingClient.Close(); pendingClient = null; }
             }
             try { if (listener != null) listener.Stop(); }
             catch { }

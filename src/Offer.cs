@@ -10,13 +10,17 @@ namespace WorldOfObmerex {
         [Since(6)] public int months;
         [Since(7)] public Res goods;
         [Since(7)] public float goodsAmount;
+        [Since(10)] public PeaceTerms terms;   // условия мира, предложенные игроку-человеку
         /// <summary>
-        /// Kind 0 is trade and 1 is alliance; every kind other than 3 is shown as peace. Kind 3 is
-        /// a paid goods deal when goodsAmount is positive, else a cash-only trade deal.
+        /// Kind 0 is trade and 1 is alliance; every kind other than 3 is shown as peace, with its
+        /// terms when a player proposed them. Kind 3 is a paid goods deal when goodsAmount is
+        /// positive, else a cash-only trade deal.
         /// </summary>
         public string Text => kind == 0 ? "предлагает торговый договор" :
             kind == 1 ? "предлагает союз" :
-            kind != 3 ? "предлагает мир на текущих рубежах" :
+            kind != 3 ? (terms == null ? "предлагает мир на текущих рубежах" : "предлагает " + PeaceTerms.KindNames[terms.kind].ToLower()
+                + (terms.dmz ? ", демилитаризованная зона" : "") + (terms.reparations ? ", репарации" : "")
+                + (terms.tradeLimit ? ", экономические ограничения" : "") + (terms.alliance ? ", союз" : "")) :
             goodsAmount > 0 ? $"предлагает поставки на {Diplomacy.TermName(months)}: " +
                 (fromPays ? $"<color=#7d7>вы поставляете ей {ResDB.Name(goods).ToLower()} {Mathf.RoundToInt(goodsAmount)} в мес., она платит {Mathf.RoundToInt(monthly)} в мес.</color>"
                           : $"<color=#8cf>она поставляет вам {ResDB.Name(goods).ToLower()} {Mathf.RoundToInt(goodsAmount)} в мес., вы платите {Mathf.RoundToInt(monthly)} в мес.</color>") :

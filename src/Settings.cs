@@ -28,7 +28,7 @@ namespace WorldOfObmerex
             UiScale = Mathf.Clamp(F("wos_ui", 1f), 0.7f, 1.5f);
             CamSpeed = Mathf.Clamp(F("wos_cam", 1f), 0.4f, 2.5f);
             Quality = I("wos_quality", -1); Shadows = I("wos_shadows", 1) == 1;
-            Autosave = I("wos_autosave", 1) == 1;
+            Autosave = I("wos_autosave", 1) == 1; Clouds = I("wos_clouds", 1) == 1;
             Fullscreen = Screen.fullScreen;
             PlayerName = S("wos_name", "Игрок");
             LastIp = S("wos_ip", "127.0.0.1"); Port = I("wos_port", 7777);
@@ -42,7 +42,7 @@ namespace WorldOfObmerex
                 PlayerPrefs.SetFloat("wos_music", Music); PlayerPrefs.SetFloat("wos_sfx", Sfx);
                 PlayerPrefs.SetFloat("wos_ui", UiScale); PlayerPrefs.SetFloat("wos_cam", CamSpeed);
                 PlayerPrefs.SetInt("wos_quality", Quality); PlayerPrefs.SetInt("wos_shadows", Shadows ? 1 : 0);
-                PlayerPrefs.SetInt("wos_autosave", Autosave ? 1 : 0);
+                PlayerPrefs.SetInt("wos_autosave", Autosave ? 1 : 0); PlayerPrefs.SetInt("wos_clouds", Clouds ? 1 : 0);
                 PlayerPrefs.SetString("wos_name", PlayerName);
                 PlayerPrefs.SetString("wos_ip", LastIp); PlayerPrefs.SetInt("wos_port", Port);
                 PlayerPrefs.Save();

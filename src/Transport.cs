@@ -302,8 +302,8 @@ namespace WorldOfObmerex
             float alt = 9f + Mathf.Max(p0.y, p1.y);
             Route r = new Route { type = Route.Air, owner = airport.owner, a = airport.city, b = best.city };
             r.pts.Add(p0 + Vector3.up * 0.3f);
-            r.pts.Add(Vector3.Lerp(p0, p1, 0.2f) + Vector3.up * alt);
-            r.pts.Add(Vector3.Lerp(p0, p1, 0.8f) + Vector3.up * alt);
+            r.pts.Add(Vector3.Lerp(p0, p1, 0.2f) + Vector3.up * (alt - Mathf.Lerp(p0.y, p1.y, 0.2f)));
+            r.pts.Add(Vector3.Lerp(p0, p1, 0.8f) + Vector3.up * (alt - Mathf.Lerp(p0.y, p1.y, 0.8f)));
             r.pts.Add(p1 + Vector3.up * 0.3f);
             r.Bake();
             w.routes.Add(r);

@@ -52,10 +52,9 @@ public class UNState {
     public void NoteAggression(World w, Country a, Country b) { lastAggressor = a; lastVictim = b; lastAggressionMonth = w.month; }
 
     /// <summary>
-    /// Resizing replaces the array with zeros, so every country's sanction end month is lost
-    /// whenever the country count changes.
+    /// Resizing keeps every country's sanction end month; a new country starts without sanctions.
     /// </summary>
-    void Ensure(World w) { if (sanctionUntil.Length != w.countries.Count) sanctionUntil = new int[w.countries.Count]; }
+    void Ensure(World w) { if (sanctionUntil.Length != w.countries.Count) System.Array.Resize(ref sanctionUntil, w.countries.Count); }
 
     public void Tick(World w) {
         Ensure(w);
@@ -184,7 +183,9 @@ public class UNState {
         int yes = 0, no = 0, total = 0;
         foreach (var c in w.countries) if (c.alive) {
             total++;
-            // Only living countries are counted, so votes of dead countries are ignored.
+            // Only living countries are counted, so votes of dead countries are ignored; a country
+            // that appeared after the opening has no vote and abstains.
+            if (c.id >= r.votes.Length) continue;
             if (r.votes[c.id] > 0) yes++; else if (r.votes[c.id] < 0) no++;
         }
         // Passing needs a plurality of cast votes and yes from at least a third of living

@@ -341,6 +341,24 @@ public class DiplomacyJobTests
         Assert.True(D.AtWar(p, a));
     }
 
+    [Fact]
+    public void J27_PeaceTermsReachAHumanOpponent()
+    {
+        Country p = Open(), a = Play.W.countries[1];
+        a.isPlayer = true;   // another player's country, as in a network game
+        D.DeclareWar(p, a);
+        Play.Frames(2);
+        Play.Click("репарации");
+        ClickFor(a, "Мир: сохранить занятое");
+        Assert.True(Play.Shows("Предложение отправлено игроку страны " + a.name));
+        Assert.Equal("предлагает мир: сохранить занятое, репарации", D.offers.Single(o => D.To(o) == a).Text);
+        var accept = Command.Make(Op.AcceptOffer, p.id, 2);
+        accept.c = a.id;
+        Commands.Exec(Play.W, accept);
+        Assert.False(D.AtWar(p, a));
+        Assert.Contains(D.treaties, t => t.payer == a && t.receiver == p && t.months == 120);
+    }
+
     // ---------- J28 espionage ----------
 
     [Fact]
@@ -386,6 +404,22 @@ public class DiplomacyJobTests
         Assert.Null(Play.W.un.pending);
         Assert.True(Play.Shows("«Всемирный торговый пакт на 10 лет» — "));
         Assert.True(Play.Noted("ООН: "));
+    }
+
+    [Fact]
+    public void J29_ResolutionAndSanctionsOutlastANewCountry()
+    {
+        Country p = Open("1950"), a = Play.W.countries[1];
+        Play.Months(1);
+        UNState un = Play.W.un;
+        un.Sanction(Play.W, a, 60);
+        Assert.StartsWith("Резолюция внесена", un.PlayerPropose(Play.W, p, 2, null, null));
+        Play.W.countries.Add(new Country { id = Play.W.countries.Count });
+        Play.W.month = un.pending.voteMonth;
+        un.Tick(Play.W);
+        Assert.Null(un.pending);
+        Assert.Contains("«Всемирный торговый пакт на 10 лет» — ", un.history[0]);
+        Assert.True(un.Sanctioned(Play.W, a));
     }
 
     [Fact]
