@@ -43,11 +43,11 @@ namespace WorldOfObmerex {
             for (int k = 0; k < 12; k++) {
                 Building b = c.buildings[w.rnd.Next(c.buildings.Count)];
                 if (b.def.workers <= 0 || !b.built || b.upgrading || b.level >= b.def.maxLevel || b.efficiency < 0.6f || b.def.cat == BCat.Military) continue;
-                bool good = false;
+                bool overstocked = false;
                 // Skips upgrading producers whose non-science, non-grain output already fills over
                 // 60% of storage, since more of it would only pile up.
-                foreach (var o in b.def.outputs) if (o.res != Res.Science && o.res != Res.Grain && c.stock[o.res] > c.storageCap * 0.6f) good = true;
-                if (good || c.stock[Res.Money] < w.UpgradeCost(c, b) + 500f) continue;
+                foreach (var o in b.def.outputs) if (o.res != Res.Science && o.res != Res.Grain && c.stock[o.res] > c.storageCap * 0.6f) overstocked = true;
+                if (overstocked || c.stock[Res.Money] < w.UpgradeCost(c, b) + 500f) continue;
                 // Upgrade returns null on success, so a null result means an upgrade was started.
                 if (w.Upgrade(c, b) == null) return true;
             }
@@ -211,14 +211,14 @@ namespace WorldOfObmerex {
             if (pop > c.housing * 0.8f && c.unemployment < 0.08f) {
                 // Picks the city with the highest population-to-housing ratio; housing is clamped
                 // to at least 1 to avoid dividing by zero.
-                var need2 = c.cities[0];
-                foreach (var wc in c.cities) if (wc.population / Mathf.Max(1f, wc.housing) > need2.population / Mathf.Max(1f, need2.housing)) need2 = wc;
-                int k = 0; foreach (var b in need2.buildings) if (b.def.id == "house") k++;
+                var crowded = c.cities[0];
+                foreach (var wc in c.cities) if (wc.population / Mathf.Max(1f, wc.housing) > crowded.population / Mathf.Max(1f, crowded.housing)) crowded = wc;
+                int k = 0; foreach (var b in crowded.buildings) if (b.def.id == "house") k++;
                 // New houses are preferred until the city has 3 plus its level of them; after
                 // that, upgrades come first.
-                if (k < 3 + need2.level && TryBuild(w, c, "house", need2)) return;
-                if (TryUpgrade(w, c, "house", need2)) return;
-                if (TryBuild(w, c, "house", need2)) return;
+                if (k < 3 + crowded.level && TryBuild(w, c, "house", crowded)) return;
+                if (TryUpgrade(w, c, "house", crowded)) return;
+                if (TryBuild(w, c, "house", crowded)) return;
                 if (TryUpgrade(w, c, "house")) return;
             }
             // power
@@ -286,7 +286,7 @@ namespace WorldOfObmerex {
         static void Trade(World w, Country c) {
             float pop = c.population / 1000f;
             // продаём излишки
-            for (int i = 0; i < 78; i++) {
+            for (int i = 0; i < ResDB.Count; i++) {
                 Res r = (Res)i;
                 if (ResDB.Tradable(r) && c.stock[r] > c.storageCap * 0.75f) w.market.Sell(w, c, r, c.stock[r] * 0.2f);
             }

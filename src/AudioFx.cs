@@ -161,7 +161,7 @@ namespace WorldOfObmerex
             System.Random rnd = new System.Random(1000 + era * 77);
             // Indexed by era, so era must lie in 0..5; a larger value throws here.
             float[] bpm = { 84, 96, 104, 92, 100, 70 };
-            float bpb = bpm[era];
+            float tempo = bpm[era];
             // Renaissance is in 3/4, every other era in 4/4.
             int bars = 16, beats = era == 1 ? 3 : 4;
             int[][] prog =
@@ -177,7 +177,7 @@ namespace WorldOfObmerex
             float[] scale = scales[era];
             int[] order = prog[era];
 
-            float spb = 60f / bpb;
+            float spb = 60f / tempo;
             // Loop length example: era 0 at 84 bpm is 16*4*(60/84) ≈ 45.7 s, about 1,008,000
             // samples.
             int n = Mathf.RoundToInt(bars * beats * spb * SR);
@@ -394,7 +394,7 @@ namespace WorldOfObmerex
             // Combat sound is sampled four times a second rather than every frame.
             timer = 0.25f;
 
-            Vector3 lp = g.cam.pivot;
+            Vector3 pivot = g.cam.pivot;
             float dist = g.cam.distance;
             // Hearing range grows with zoom, e.g. 25 + 70*0.9 = 88 units at distance 70.
             float range = 25f + dist * 0.9f;
@@ -402,29 +402,29 @@ namespace WorldOfObmerex
             // volume.
             float quietY = Mathf.Clamp01(70f / Mathf.Max(10f, dist));
             MapData m = w.map;
-            float west = 0f, east = 0f;
+            float smallArms = 0f, heavyGuns = 0f;
             foreach (Country c in w.countries)
                 foreach (MilUnit u in c.mil.units)
                 {
                     if (u.dead || u.IsAir || u.carrier != null) continue;
                     if (!u.inCombat && u.fx < 0) continue;
-                    float dd = Vector3.Distance(m.Center(u.x, u.y), lp);
+                    float dd = Vector3.Distance(m.Center(u.x, u.y), pivot);
                     if (dd > range) continue;
                     // The louder cue is set by the nearest fighting unit, 1 at the pivot and 0 at
                     // the edge of range.
                     float k = 1f - dd / range;
                     // Naval and support units make cannon sounds, everything else small-arms fire.
-                    if (u.IsSea || u.t.support > 0f) east = Mathf.Max(east, k);
-                    else west = Mathf.Max(west, k);
+                    if (u.IsSea || u.t.support > 0f) heavyGuns = Mathf.Max(heavyGuns, k);
+                    else smallArms = Mathf.Max(smallArms, k);
                 }
-            if (west > 0f)
+            if (smallArms > 0f)
             {
                 int n = UnityEngine.Random.Range(2, 5);
                 for (int i = 0; i < n; i++)
-                    Play(gunshot, 0.45f * west * quietY, UnityEngine.Random.Range(0.8f, 1.3f), i * UnityEngine.Random.Range(0.04f, 0.12f));
+                    Play(gunshot, 0.45f * smallArms * quietY, UnityEngine.Random.Range(0.8f, 1.3f), i * UnityEngine.Random.Range(0.04f, 0.12f));
             }
-            if (east > 0f && UnityEngine.Random.value < 0.6f)
-                Play(cannon, 0.6f * east * quietY, UnityEngine.Random.Range(0.75f, 1.05f), UnityEngine.Random.Range(0f, 0.2f));
+            if (heavyGuns > 0f && UnityEngine.Random.value < 0.6f)
+                Play(cannon, 0.6f * heavyGuns * quietY, UnityEngine.Random.Range(0.75f, 1.05f), UnityEngine.Random.Range(0f, 0.2f));
         }
     }
 }

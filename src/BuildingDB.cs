@@ -379,7 +379,7 @@ namespace WorldOfObmerex
             Add("oilrig", "Нефтяная скважина", BCat.Extraction, 1200, 6, 150)
                 .Cost(R(Res.Steel, 20))
                 .Out(R(Res.Oil, 6)).AtDeposit(Res.Oil)
-                .Upkeep(RoadCostPerTile).Tech("oil")
+                .Upkeep(12).Tech("oil")
                 .Levels("Нефтяная скважина", "Нефтяное месторождение", "Большое нефтяное месторождение", "Промышленный нефтяной комплекс")
                 .LevelTechs(null, "massprod", "computers")
                 .Desc("Добывает нефть на месторождении.");
@@ -387,7 +387,7 @@ namespace WorldOfObmerex
             Add("gaswell", "Газовая скважина", BCat.Extraction, 1200, 6, 120)
                 .Cost(R(Res.Steel, 20))
                 .Out(R(Res.Gas, 6)).AtDeposit(Res.Gas)
-                .Upkeep(RoadCostPerTile).Tech("gas")
+                .Upkeep(12).Tech("gas")
                 .Levels("Газовая скважина", "Газовое месторождение", "Крупное газовое месторождение", "Промышленный газовый комплекс")
                 .LevelTechs(null, "massprod", "computers")
                 .Desc("Добывает природный газ на месторождении.");
@@ -715,7 +715,7 @@ namespace WorldOfObmerex
                 .Cost(R(Res.Steel, 40), R(Res.Stone, 20))
                 .In(R(Res.Gas, 3))
                 .Power(0, 80)
-                .Upkeep(RoadCostPerTile).Tech("gas").LevelCount(4)
+                .Upkeep(12).Tech("gas").LevelCount(4)
                 .Desc("Сжигает газ, даёт 80 МВт.");
 
             Add("nuclear", "Атомная электростанция", BCat.Energy, 8000, 14, 300)
@@ -763,7 +763,7 @@ namespace WorldOfObmerex
 
             Add("lab", "Исследовательский центр", BCat.Science, 2500, 8, 150)
                 .Cost(R(Res.Stone, 40), R(Res.Steel, 20))
-                .Upkeep(RailCostPerTile).Tech("scimethod").LevelCount(4)
+                .Upkeep(35).Tech("scimethod").LevelCount(4)
                 .Boost(Res.Computers, 0.05f, 0.3f)
                 .Boost(Res.Supercomputers, 0.005f, 0.5f)
                 .Desc("Много научных очков. Отдача растёт с образованием, компьютерами и суперкомпьютерами.").science = 6;
@@ -806,7 +806,7 @@ namespace WorldOfObmerex
             armyBase.trainCap = 1000;
             armyBase.supplySource = true;
             var tankBase = Add("tankbase", "Танковая база", BCat.Military, 2500, 7, 200)
-                .Cost(R(Res.Steel, 40), R(Res.Stone, 60)).Upkeep(RailCostPerTile).Tech("automobiles")
+                .Cost(R(Res.Steel, 40), R(Res.Stone, 60)).Upkeep(35).Tech("automobiles")
                 .Desc("Место формирования танковых дивизий.");
             tankBase.supplySource = true;
             var airbase = Add("airbase", "Авиабаза", BCat.Military, 4000, 9, 300)
@@ -876,7 +876,7 @@ namespace WorldOfObmerex
                 .Cost(R(Res.Steel, 20), R(Res.Stone, 20)).Upkeep(3).Tech("automobiles")
                 .Desc("Надолбы и рвы: вражеская бронетехника, атакующая рядом, теряет 40% силы.").atValue = 0.4f;
             var coastfort = Add("coastfort", "Береговая батарея", BCat.Military, 1500, 6, 80)
-                .Cost(R(Res.Stone, 60), R(Res.Steel, 30)).At(Place.Coast).Upkeep(RoadCostPerTile)
+                .Cost(R(Res.Stone, 60), R(Res.Steel, 30)).At(Place.Coast).Upkeep(12)
                 .Tech("artillery")
                 .Desc("Береговые укрепления: мешают блокаде и усиливают оборону побережья.");
             coastfort.coastValue = 10f;

@@ -40,9 +40,9 @@ namespace WorldOfObmerex
 
         public int TradeAgreements(Country c)
         {
-            int c2 = 0;
-            for (int k = 0; k < n; k++) if (trade[c.id, k]) c2++;
-            return c2;
+            int count = 0;
+            for (int k = 0; k < n; k++) if (trade[c.id, k]) count++;
+            return count;
         }
 
         // Действует ли у страны договор, ограничивающий торговлю (условие мира).
@@ -95,10 +95,10 @@ namespace WorldOfObmerex
 
         public int Occupied(Country a, Country b) // плиток a, отнятых у b в текущую войну
         {
-            int n2 = 0;
+            int count = 0;
             int[] owner = w.map.owner;
-            for (int i = 0; i < owner.Length; i++) if (owner[i] == a.id && preWar[i] == b.id) n2++;
-            return n2;
+            for (int i = 0; i < owner.Length; i++) if (owner[i] == a.id && preWar[i] == b.id) count++;
+            return count;
         }
 
         public float WarScore(Country a, Country b) // >0 выгодно a
@@ -153,17 +153,17 @@ namespace WorldOfObmerex
         {
             if (!war[a.id, b.id]) return;
             MapData m = w.map;
-            int n2 = m.owner.Length;
+            int tiles = m.owner.Length;
             // A split gives every captured tile back to whoever held it before the war, on both
             // sides, as long as that side is still alive.
             if (t.kind == 1) // раздел: каждый оставляет занятое им
-                for (int i = 0; i < n2; i++)
+                for (int i = 0; i < tiles; i++)
                 {
                     int o = m.owner[i];
                     if (o == a.id && preWar[i] == b.id && b.alive) w.TransferTile(i % m.W, i / m.W, b);
                     else if (o == b.id && preWar[i] == a.id && a.alive) w.TransferTile(i % m.W, i / m.W, a);
                 }
-            for (int i = 0; i < n2; i++)
+            for (int i = 0; i < tiles; i++)
             {
                 int o = m.owner[i];
                 // Once the pair makes peace their pre-war marks are cleared, and so are marks on
@@ -435,11 +435,11 @@ namespace WorldOfObmerex
         bool AIGoodsOffer(Country ai, Country p, int months)
         {
             // Goods are scanned from a random start so the offers do not always favour the same
-            // good; 78 is the number of goods checked.
-            int off = w.rnd.Next(78);
-            for (int k = 0; k < 78; k++)
+            // good; ResDB.Count is the number of goods checked.
+            int off = w.rnd.Next(ResDB.Count);
+            for (int k = 0; k < ResDB.Count; k++)
             {
-                Res r = (Res)((off + k) % 78);
+                Res r = (Res)((off + k) % ResDB.Count);
                 if (!ResDB.Tradable(r) || w.market.price[(int)r] <= 0) continue;
                 bool busy = false;
                 foreach (Treaty t in treaties) if (t.IsGoods && t.goods == r && (t.payer == ai || t.receiver == ai) && (t.payer == p || t.receiver == p)) busy = true;
@@ -495,9 +495,9 @@ namespace WorldOfObmerex
             }
             // Cash offers are rounded to multiples of 5 and at least 10.
             monthly = Mathf.Max(10f, Mathf.Round(monthly / 5f) * 5f);
-            Offer o2 = new Offer { from = ai, to = p, kind = 3, expires = w.month + 6, monthly = monthly, fromPays = aiPays, months = months };
-            offers.Add(o2);
-            w.Notify(p, ai.name + " " + o2.Text + " (см. «Дипломатия»)", 0);
+            Offer offer = new Offer { from = ai, to = p, kind = 3, expires = w.month + 6, monthly = monthly, fromPays = aiPays, months = months };
+            offers.Add(offer);
+            w.Notify(p, ai.name + " " + offer.Text + " (см. «Дипломатия»)", 0);
         }
 
         public string ProposeAlliance(Country p, Country ai)
@@ -542,9 +542,9 @@ namespace WorldOfObmerex
             // Offers go only to the player; between AI countries nothing is proposed.
             if (to == null || !to.isPlayer) return; // ИИ между собой не договариваются
             foreach (Offer o in offers) if (o.from == from && o.kind == kind && To(o) == to) return;
-            Offer o2 = new Offer { from = from, kind = kind, expires = w.month + 12, to = to, terms = terms };
-            offers.Add(o2);
-            w.Notify(to, from.name + " " + o2.Text + " (см. «Дипломатия»)", 0);
+            Offer offer = new Offer { from = from, kind = kind, expires = w.month + 12, to = to, terms = terms };
+            offers.Add(offer);
+            w.Notify(to, from.name + " " + offer.Text + " (см. «Дипломатия»)", 0);
         }
 
         public void AcceptOffer(Offer o)
@@ -736,11 +736,11 @@ namespace WorldOfObmerex
             if (wm < 6) return;
             if (a.isPlayer || b.isPlayer)
             {
-                Country ai2 = a.isPlayer ? b : a, me2 = a.isPlayer ? a : b;
+                Country ai = a.isPlayer ? b : a, p = a.isPlayer ? a : b;
                 // A war with the player ends only by an offer the player must accept: sent when
                 // the AI is losing badly, tired, or after five years.
-                if (WarScore(ai2, me2) < -30 || wm > 60 || ai2.warExhaustion > 35)
-                    AddOffer(ai2, 2, me2); // ИИ просит мира
+                if (WarScore(ai, p) < -30 || wm > 60 || ai.warExhaustion > 35)
+                    AddOffer(ai, 2, p); // ИИ просит мира
                 return;
             }
             float score = WarScore(a, b);

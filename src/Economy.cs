@@ -90,7 +90,7 @@ namespace WorldOfObmerex
         public static float FoodStock(Country c)
         {
             float f = 0f;
-            for (int i = 0; i < 78; i++)
+            for (int i = 0; i < ResDB.Count; i++)
             {
                 if (ResDB.Nutrition[i] > 0f)
                     f += Mathf.Max(0f, c.stock.v[i]) * ResDB.Nutrition[i];
@@ -115,7 +115,7 @@ namespace WorldOfObmerex
             int wheat = (int)Res.Grain;
             int kinds = 0;
             // Wheat is left out of the even split, so other foods are eaten first and add variety.
-            for (int i = 0; i < 78; i++)
+            for (int i = 0; i < ResDB.Count; i++)
                 if (i != wheat && ResDB.Nutrition[i] > 0f && c.stock.v[i] > 0.01f) kinds++;
             float got = 0f;
             int diverse = 0;
@@ -125,7 +125,7 @@ namespace WorldOfObmerex
                 // with 3 kinds gives 4 nutrition each, so a food with nutrition 2 gives up to 2
                 // units.
                 float share = need / kinds;
-                for (int i = 0; i < 78; i++)
+                for (int i = 0; i < ResDB.Count; i++)
                 {
                     float nu = ResDB.Nutrition[i];
                     if (i == wheat || nu <= 0f || c.stock.v[i] <= 0.01f) continue;
@@ -138,7 +138,7 @@ namespace WorldOfObmerex
             // Tops up any shortfall: pass 0 takes more from non-wheat foods, pass 1 takes wheat.
             for (int pass = 0; pass < 2 && got < need - 0.001f; pass++)
             {
-                for (int i = 0; i < 78 && got < need - 0.001f; i++)
+                for (int i = 0; i < ResDB.Count && got < need - 0.001f; i++)
                 {
                     float nu = ResDB.Nutrition[i];
                     // Skips wheat on pass 0 and everything but wheat on pass 1.
@@ -302,7 +302,7 @@ namespace WorldOfObmerex
             float science = 2f + c.education * 0.02f;
             float commerce = 0f, admin = 0f, militaryCap = 0f, happyBonus = 0f;
             float eduCap = 0f, healthCap = 0f;
-            float taxCapBonus = 1f + c.Logistics;
+            float logisticsMult = 1f + c.Logistics;
             float mobGoods = Military.MobGoods[c.mil.mobilization];
             bool robotics = c.techs.Contains("robotics");
             foreach (Building b in c.buildings)
@@ -343,14 +343,14 @@ namespace WorldOfObmerex
                             Use(c, Res.Machines, need);
                             boost *= 1.15f;
                         }
-                        float need2 = 0.005f * lm * eff;
-                        if (robotics && c.stock[Res.Robots] >= need2)
+                        float robotNeed = 0.005f * lm * eff;
+                        if (robotics && c.stock[Res.Robots] >= robotNeed)
                         {
-                            Use(c, Res.Robots, need2);
+                            Use(c, Res.Robots, robotNeed);
                             boost *= 1.3f;
                         }
                     }
-                    float om = taxCapBonus * BuildingDB.OutMult(b.level) * boost
+                    float om = logisticsMult * BuildingDB.OutMult(b.level) * boost
                         * (c.isPlayer ? 1f : Difficulty.Industry[w.difficulty]);
                     if (BuildingDB.IsFarm(d.cat))
                         om *= c.farmMult * (d.place == Place.Fertile
@@ -435,11 +435,11 @@ namespace WorldOfObmerex
             // by 0.6 per point.
             float tax = (c.taxRate - 0.2f) * 150f;
             if (tax < 0f) tax *= 0.4f;
-            float hTarget2 = 22f + 0.6f * c.living + Mathf.Min(12f, happyBonus)
+            float happyTarget = 22f + 0.6f * c.living + Mathf.Min(12f, happyBonus)
                 + Mathf.Min(8f, c.foodVariety) + c.techHappy + c.leisureHappy - c.trafficPenalty
                 - tax - c.unemployment * 20f - c.warExhaustion * 0.5f - (c.bankrupt ? 10f : 0f)
                 - Military.MobHappy[c.mil.mobilization];
-            if (!dry) c.happiness = Mathf.MoveTowards(c.happiness, Mathf.Clamp(hTarget2, 0f, 100f), 2f);
+            if (!dry) c.happiness = Mathf.MoveTowards(c.happiness, Mathf.Clamp(happyTarget, 0f, 100f), 2f);
             c.taxIncome = pop / 1000f * c.income * c.taxRate * 40f * (1f + Mathf.Min(0.4f, admin))
                 * (c.isPlayer ? 1f : Difficulty.Income[w.difficulty]);
             c.commerceIncome = (commerce + c.roads * 10f + c.rails * 25f) * c.commerceMult;
@@ -456,7 +456,7 @@ namespace WorldOfObmerex
             // Only a full run moves money; the dry run stops above with just the military update.
             c.stock[Res.Money] += c.lastBalance;
             HandleBankruptcy(w, c);
-            City growing = null, draining = null;
+            City fullest = null, emptiest = null;
             float bestFull = 0f, bestEmpty = float.MaxValue;
             foreach (City ct in c.cities)
             {
@@ -479,16 +479,16 @@ namespace WorldOfObmerex
                 ct.population = Mathf.Max(100f, ct.population * (1f + g));
                 // migration between a country's own cities
                 float ratio = ct.population / Mathf.Max(1f, ct.housing);
-                if (ratio > bestFull) { bestFull = ratio; growing = ct; }
-                if (ratio < bestEmpty) { bestEmpty = ratio; draining = ct; }
+                if (ratio > bestFull) { bestFull = ratio; fullest = ct; }
+                if (ratio < bestEmpty) { bestEmpty = ratio; emptiest = ct; }
             }
             // Residents move only from a city over 97% full to another under 85% full: 0.4% of the
             // full city's people, at most a tenth of the free room in the target.
-            if (growing != null && draining != null && growing != draining && bestFull > 0.97f && bestEmpty < 0.85f)
+            if (fullest != null && emptiest != null && fullest != emptiest && bestFull > 0.97f && bestEmpty < 0.85f)
             {
-                float mv = Mathf.Min(growing.population * 0.004f, (draining.housing - draining.population) * 0.1f);
-                growing.population -= mv;
-                draining.population += mv;
+                float mv = Mathf.Min(fullest.population * 0.004f, (emptiest.housing - emptiest.population) * 0.1f);
+                fullest.population -= mv;
+                emptiest.population += mv;
             }
             foreach (City ct in c.cities)
             {
@@ -517,7 +517,7 @@ namespace WorldOfObmerex
                 c.stock[Res.Science] = Mathf.Min(300f, c.stock[Res.Science] + c.sciencePerMonth);
             // Clamping happens last so this month's debts and surpluses are settled first;
             // non-storable resources are not limited.
-            for (int i = 0; i < 78; i++)
+            for (int i = 0; i < ResDB.Count; i++)
             {
                 if (!ResDB.Storable((Res)i)) continue;
                 if (c.stock.v[i] < 0f) c.stock.v[i] = 0f;

@@ -231,7 +231,7 @@ namespace WorldOfObmerex
         /// space costs 10000 × 20 = 200000.
         /// </summary>
         static readonly float[] EraCostMult = { 1f, 3f, 6f, 10f, 14f, 20f };
-        static readonly int[] rows = new int[6];
+        static readonly int[] rows = new int[EraCount];
 
         /// <summary>
         /// This works like MilTechDB.T: index and row come from call order, and a duplicate id

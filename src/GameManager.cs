@@ -531,8 +531,8 @@ namespace WorldOfObmerex
 
             // Clicking again when the last unit on a tile with a building is already
             // selected picks the building instead of cycling back to the first unit.
-            bool cycle = first != null && hasSel && second == null && m.building[i] != null;
-            if (first != null && !cycle)
+            bool pickBuilding = first != null && hasSel && second == null && m.building[i] != null;
+            if (first != null && !pickBuilding)
             {
                 selUnit = second ?? first;
                 selBuilding = null;

@@ -87,11 +87,11 @@ namespace WorldOfObmerex
             // The content size comes from the largest row over all techs and from six era columns.
             // A tech whose era is 6 or more would be placed outside the scrolled area and drawn
             // with no header.
-            Rect content = new(0, 0, 6 * CW + 12, 28 + (maxRow + 1) * RH + 6);
+            Rect content = new(0, 0, TechDB.EraCount * CW + 12, 28 + (maxRow + 1) * RH + 6);
             scMilTech = GUI.BeginScrollView(view, scMilTech, content);
             // Only six era columns get a header and a background. Every second column gets a faint
             // stripe.
-            for (int e = 0; e < 6; e++)
+            for (int e = 0; e < TechDB.EraCount; e++)
             {
                 if (e % 2 == 0) Fill(new Rect(6 + e * CW, 0, CW, content.height), new Color(1, 1, 1, 0.04f));
                 GUI.Label(new Rect(12 + e * CW, 4, NW, 20), $"<color=#fc6><b>{TechDB.EraShort[e]}</b></color>", richWrap);
@@ -135,8 +135,8 @@ namespace WorldOfObmerex
                 // Being researchable needs both the model's own check and the year of the era to
                 // be reached. A node that fails the year test shows the year it opens, 20 years
                 // before the era's start year, instead of its cost.
-                bool done = m.techs.Contains(t.id), cur = m.researching == t, era = Military.TechYearOk(W, t);
-                bool can = m.CanResearch(t, p) && era;
+                bool done = m.techs.Contains(t.id), cur = m.researching == t, yearOk = Military.TechYearOk(W, t);
+                bool can = m.CanResearch(t, p) && yearOk;
                 // Colour order of priority: researched, then in progress, then available, then
                 // locked. This matches the legend shown at the bottom.
                 Color bg = done ? new Color(0.14f, 0.4f, 0.22f) : cur ? new Color(0.55f, 0.42f, 0.1f)
@@ -144,7 +144,7 @@ namespace WorldOfObmerex
                 if (selMilTech == t) Fill(new Rect(r.x - 2, r.y - 2, r.width + 4, r.height + 4), new Color(1, 0.9f, 0.4f));
                 Fill(r, bg);
                 string info = done ? "изучено" : cur ? $"{Mathf.RoundToInt(m.researchProgress / Military.TechCost(W, t) * 100)}%"
-                    : era ? $"{F(Military.TechCost(W, t))} очков" : $"с {TechDB.EraYears[t.era] - 20} года";
+                    : yearOk ? $"{F(Military.TechCost(W, t))} очков" : $"с {TechDB.EraYears[t.era] - 20} года";
                 GUI.Label(r, $"<b>{t.name}</b>\n<size=10>{info}</size>", centered);
                 // An invisible button over the whole node only selects the node. Research starts
                 // from the lower panel.
@@ -160,28 +160,28 @@ namespace WorldOfObmerex
                 GUI.Label(bot, "Кликните по технологии, чтобы увидеть описание. Зелёные изучены, красно-коричневые доступны, серые требуют предшественников.", label);
                 return;
             }
-            MilTechDef t2 = selMilTech;
+            MilTechDef st = selMilTech;
             var sb = new System.Text.StringBuilder();
-            sb.Append("<b>").Append(t2.name).Append("</b>   ").Append(TechDB.EraNames[t2.era]).Append("   стоимость: ").Append(F(Military.TechCost(W, t2))).Append('\n');
-            sb.Append(t2.desc).Append('\n');
-            if (t2.req.Length > 0 || t2.civ != null)
+            sb.Append("<b>").Append(st.name).Append("</b>   ").Append(TechDB.EraNames[st.era]).Append("   стоимость: ").Append(F(Military.TechCost(W, st))).Append('\n');
+            sb.Append(st.desc).Append('\n');
+            if (st.req.Length > 0 || st.civ != null)
             {
                 sb.Append("Требуется: ");
                 bool first = true;
-                foreach (string rq in t2.req) { sb.Append(first ? "" : ", ").Append(MilTechDB.Get(rq).name); first = false; }
-                if (t2.civ != null) sb.Append(first ? "" : ", ").Append("гражданская технология «").Append(TechDB.Get(t2.civ).name).Append('»');
+                foreach (string rq in st.req) { sb.Append(first ? "" : ", ").Append(MilTechDB.Get(rq).name); first = false; }
+                if (st.civ != null) sb.Append(first ? "" : ", ").Append("гражданская технология «").Append(TechDB.Get(st.civ).name).Append('»');
                 sb.Append('\n');
             }
-            string unl = MilUnlocks(t2);
+            string unl = MilUnlocks(st);
             if (unl.Length > 0) sb.Append("Открывает: ").Append(unl);
             GUI.Label(new Rect(bot.x, bot.y + 2, bot.width - 170, bot.height), sb.ToString(), label);
             Rect br = new(bot.xMax - 160, bot.y + 20, 160, 40);
-            if (m.techs.Contains(t2.id)) GUI.Label(br, "<color=#7d7>Изучено</color>", centered);
-            else if (m.researching == t2) GUI.Label(br, "<color=#fc6>Изучается…</color>", centered);
-            else if (!Military.TechYearOk(W, t2)) GUI.Label(br, $"<color=#fc6>Станет доступно\nс {TechDB.EraYears[t2.era] - 20} года</color>", centered);
-            else if (m.CanResearch(t2, p) && GUI.Button(br, m.researching == null ? "Исследовать" : "Переключиться\n(прогресс сбросится)", button))
-                gm.Exec(Command.Make(Op.MilResearch, 0, 0, 0, 0, t2.id));
-            else if (!m.CanResearch(t2, p)) GUI.Label(br, "<color=#f77>Недоступно</color>", centered);
+            if (m.techs.Contains(st.id)) GUI.Label(br, "<color=#7d7>Изучено</color>", centered);
+            else if (m.researching == st) GUI.Label(br, "<color=#fc6>Изучается…</color>", centered);
+            else if (!Military.TechYearOk(W, st)) GUI.Label(br, $"<color=#fc6>Станет доступно\nс {TechDB.EraYears[st.era] - 20} года</color>", centered);
+            else if (m.CanResearch(st, p) && GUI.Button(br, m.researching == null ? "Исследовать" : "Переключиться\n(прогресс сбросится)", button))
+                gm.Exec(Command.Make(Op.MilResearch, 0, 0, 0, 0, st.id));
+            else if (!m.CanResearch(st, p)) GUI.Label(br, "<color=#f77>Недоступно</color>", centered);
         }
 
         /// <summary>Окно выбранного подразделения: состав и приказы.</summary>
@@ -345,9 +345,8 @@ namespace WorldOfObmerex
             // Cost lines are red when stock falls short. Money is checked against the country's
             // own computed price, not a fixed cost from the def.
             sb.Append(p.stock[Res.Money] >= money ? "<color=#fd6>" : "<color=#f77>").Append(money).Append(" ден.</color>");
-            foreach (ResAmount ra in d.buildCost)
+            foreach (ResAmount a in d.buildCost)
             {
-                ResAmount a = ra;
                 sb.Append(p.stock[a.res] >= a.amount ? "  <color=#cde>" : "  <color=#f77>");
                 sb.Append(ResDB.Name(a.res)).Append(' ').Append(a.amount.ToString("0.#")).Append("</color>");
             }

@@ -45,9 +45,9 @@ namespace WorldOfObmerex
             float inBranch(Eq e) { return InUnits(m, e); }
             float armor = inBranch(Eq.Tanks) + inBranch(Eq.HeavyTanks) + inBranch(Eq.APC);
             float arty = inBranch(Eq.Guns);
-            float air2 = inBranch(Eq.Fighters) + inBranch(Eq.Bombers) + inBranch(Eq.ReconPlanes) + inBranch(Eq.Helicopters) + inBranch(Eq.Drones);
+            float aircraft = inBranch(Eq.Fighters) + inBranch(Eq.Bombers) + inBranch(Eq.ReconPlanes) + inBranch(Eq.Helicopters) + inBranch(Eq.Drones);
             float navy = inBranch(Eq.PatrolBoats) + inBranch(Eq.Corvettes) + inBranch(Eq.Frigates) + inBranch(Eq.Destroyers) + inBranch(Eq.Submarines) + inBranch(Eq.Carriers) + inBranch(Eq.TransportShips);
-            GUILayout.Label("Техника в войсках:  бронетехника <b>" + F(armor) + "</b>   артиллерия <b>" + F(arty) + "</b>   самолёты <b>" + F(air2) + "</b>   корабли <b>" + F(navy) + "</b>   автомобили <b>" + F(inBranch(Eq.Trucks)) + "</b>", richWrap);
+            GUILayout.Label("Техника в войсках:  бронетехника <b>" + F(armor) + "</b>   артиллерия <b>" + F(arty) + "</b>   самолёты <b>" + F(aircraft) + "</b>   корабли <b>" + F(navy) + "</b>   автомобили <b>" + F(inBranch(Eq.Trucks)) + "</b>", richWrap);
 
             if (m.blockaded)
                 GUILayout.Label("<color=#f77>Порты блокированы вражеским флотом: морская торговля нарушена</color>", richWrap);
@@ -142,12 +142,12 @@ namespace WorldOfObmerex
             Country c = P;
             MilState m = c.mil;
             // the player's own factories, numbered by type so every factory's line can be changed
-            Dictionary<string, int> num = new Dictionary<string, int>();
+            Dictionary<string, int> countByType = new Dictionary<string, int>();
             bool any = false;
             foreach (Building b in c.buildings)
             {
                 if (b.def.lines == null) continue;
-                int k; num.TryGetValue(b.def.id, out k); k++; num[b.def.id] = k;
+                int k; countByType.TryGetValue(b.def.id, out k); k++; countByType[b.def.id] = k;
                 if (!b.built) continue;
                 any = true;
                 Line();
@@ -190,7 +190,7 @@ namespace WorldOfObmerex
                 GUILayout.Label("<color=#fc6>" + EqDB.GroupNames[g] + "</color>", richWrap);
                 // Only the first 24 equipment entries are listed, grouped by their group index 0
                 // to 3.
-                for (int i = 0; i < 24; i++)
+                for (int i = 0; i < EqDB.Count; i++)
                 {
                     EqDef e = EqDB.All[i];
                     if (e.group != g) continue;

@@ -86,7 +86,7 @@ namespace WorldOfObmerex
             BuildingDef hoverNow = null;
             // GUILayout runs this method once for Layout and again for Repaint; last-rect hit
             // tests are only valid on Repaint, so the hovered building is taken only then.
-            bool layout = Event.current.type == EventType.Repaint;
+            bool repaint = Event.current.type == EventType.Repaint;
             foreach (BuildingDef d in BuildingDB.All)
             {
                 // Only buildings of shownCat are listed, not of buildCat, which the grid above has
@@ -101,11 +101,11 @@ namespace WorldOfObmerex
                 if (GUILayout.Button(btxt, gm.toolDef == d ? buttonSel : button, GUILayout.Height(40)))
                     gm.SetBuildTool(d);
                 GUI.enabled = true;
-                if (layout && GUILayoutUtility.GetLastRect().Contains(Event.current.mousePosition)) hoverNow = d;
+                if (repaint && GUILayoutUtility.GetLastRect().Contains(Event.current.mousePosition)) hoverNow = d;
             }
             // Category 8 also gets the non-building tools: roads, railways, flattening and land
             // claims.
-            if (shownCat == 8)
+            if (shownCat == (int)BCat.Infrastructure)
             {
                 if (GUILayout.Button("<b>Автодорога между городами</b>\n12 ден. и 0.5 камня за клетку",
                     gm.tool == Tool.Link && gm.linkType == 1 ? buttonSel : button, GUILayout.Height(40))) gm.SetLinkTool(1);
@@ -126,7 +126,7 @@ namespace WorldOfObmerex
             // hoverDef is replaced only on Repaint, so Layout and Repaint of one frame size the
             // description label from the same building; otherwise the layout would jump between
             // passes.
-            if (layout) hoverDef = hoverNow;
+            if (repaint) hoverDef = hoverNow;
             // The hovered building wins over the selected tool; with neither, the hint text is
             // shown.
             BuildingDef show = hoverDef ?? gm.toolDef;
@@ -178,10 +178,10 @@ namespace WorldOfObmerex
             int maxRow = 0;
             foreach (TechDef t in TechDB.All) if (t.row > maxRow) maxRow = t.row;
             // The scroll content spans six era columns and grows downward to fit the deepest row.
-            Rect content = new Rect(0, 0, CW * 6 + 12, 28 + (maxRow + 1) * RH + 6);
+            Rect content = new Rect(0, 0, CW * TechDB.EraCount + 12, 28 + (maxRow + 1) * RH + 6);
             scTech = GUI.BeginScrollView(view, scTech, content);
             // заголовки эпох
-            for (int e = 0; e < 6; e++)
+            for (int e = 0; e < TechDB.EraCount; e++)
             {
                 // Even era columns get a faint stripe so the columns can be told apart.
                 if (e % 2 == 0) Fill(new Rect(6 + e * CW, 0, CW, content.height), new Color(1, 1, 1, 0.04f));

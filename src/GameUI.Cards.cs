@@ -166,9 +166,9 @@ namespace WorldOfObmerex
                 var r2 = new Rect(rect.x, rect.y + 50, rect.width, rect.height - 50);
                 Panel(r2);
                 GUILayout.BeginArea(new Rect(r2.x + 10, r2.y + 6, r2.width - 20, r2.height - 12));
-                int oo = m.owner[i];
+                int ownerId = m.owner[i];
                 // A negative owner index means the tile belongs to no country.
-                string own = oo >= 0 ? Col(Color.Lerp(W.countries[oo].color, Color.white, .4f), W.countries[oo].name) : "ничья земля";
+                string own = ownerId >= 0 ? Col(Color.Lerp(W.countries[ownerId].color, Color.white, .4f), W.countries[ownerId].name) : "ничья земля";
                 GUILayout.Label($"<b>{MapData.BiomeNames[(int)m.biome[i]]}</b>" + (m.river[i] ? ", река" : "") + $"   {own}", rich);
                 string extra = $"Плодородие: {Mathf.RoundToInt(m.fertility[i] * 100)}%   Уклон: {m.Slope(gm.selX, gm.selY):0.0}";
                 if (m.deposit[i] >= 0) extra += $"   <color=#fc6>Месторождение: {ResDB.Names[m.deposit[i]]}</color>";
@@ -427,19 +427,19 @@ namespace WorldOfObmerex
             var rect = new Rect(VW - 196 - 528, 512, 520, 150);
             Panel(rect);
             GUILayout.BeginArea(new Rect(rect.x + 10, rect.y + 6, rect.width - 20, rect.height - 12));
-            int land = 0, sea = 0; float avg = 0;
+            int land = 0, sea = 0; float strengthSum = 0;
             var names = new StringBuilder();
             foreach (var u in gm.selUnits)
             {
                 if (u.IsSea) sea++; else land++;
-                avg += u.strength;
+                strengthSum += u.strength;
                 // Names stop being appended once the text reaches 260 characters. Later units are
                 // left out and an ellipsis is added.
                 if (names.Length < 260) names.Append(names.Length > 0 ? ", " : "").Append(u.name);
             }
             // The average strength is a fraction turned into a percentage. The count is at least
             // two here, so the division is defined.
-            GUILayout.Label($"<b>Выбрано подразделений: {gm.selUnits.Count}</b>   сухопутных {land}, кораблей {sea}   средний состав {Mathf.RoundToInt(avg / gm.selUnits.Count * 100)}%", rich);
+            GUILayout.Label($"<b>Выбрано подразделений: {gm.selUnits.Count}</b>   сухопутных {land}, кораблей {sea}   средний состав {Mathf.RoundToInt(strengthSum / gm.selUnits.Count * 100)}%", rich);
             GUILayout.Label(names + (names.Length >= 260 ? "…" : ""), smallWrap);
             GUILayout.Label("Правый клик по карте — приказ всем: войска встанут вокруг точки, по земле врага — наступают; корабли идут туда же.", smallWrap);
             GUILayout.BeginHorizontal();

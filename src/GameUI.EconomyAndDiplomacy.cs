@@ -28,17 +28,17 @@ namespace WorldOfObmerex {
             var cons = new System.Text.StringBuilder("Потребительская корзина: ");
             // The flag becomes true after the first appended item, so a separator is written only
             // between entries. Wants with a negative satisfaction are skipped entirely.
-            bool first = false;
+            bool any = false;
             foreach (var w in Economy.Wants) {
                 float sat = C.wantSat[(int)w.res];
                 // A negative satisfaction value marks a want that is left out of the basket, so it
                 // is neither shown nor counted.
                 if (sat < 0f) continue;
-                if (first) cons.Append(", ");
+                if (any) cons.Append(", ");
                 cons.Append(ResDB.Short[(int)w.res].ToLower()).Append(' ')
                     .Append(sat >= 0.8f ? "<color=#7d7>" : sat >= 0.3f ? "<color=#fc6>" : "<color=#f77>")
                     .Append(Mathf.RoundToInt(sat * 100)).Append("%</color>");
-                first = true;
+                any = true;
             }
             GUILayout.Label(cons.ToString(), smallWrap);
 

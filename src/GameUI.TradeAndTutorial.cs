@@ -88,7 +88,7 @@ namespace WorldOfObmerex
             // Only goods that are tradable and either shown by the "all goods" toggle, currently
             // selected, held in stock (at least 1 unit) or being produced are listed. The selected
             // good is always kept so the grid never loses its highlight.
-            for (int k = 0; k < 78; k++)
+            for (int k = 0; k < ResDB.Count; k++)
                 if (ResDB.Tradable((Res)k) && (tradeAllGoods || k == tradeRes || src.stock.v[k] >= 1f || src.prod[k] > 0.01f)) tradeList.Add(k);
             string[] names = new string[tradeList.Count];
             // Stays -1 when the selected good is not in the list; SelectionGrid then shows nothing

@@ -9,12 +9,12 @@ namespace WorldOfObmerex
         {
             // hoverRes is consumed every call and reset to -1, so the tooltip shows only while
             // some cell keeps setting it again during the frame; a stale index never lingers.
-            int ht = hoverRes; hoverRes = -1;
+            int hovered = hoverRes; hoverRes = -1;
             var ev = Event.current;
             // Only the Repaint event draws; on layout and input passes the hover index is still
             // cleared, so the cell must set it before this runs in the same event.
-            if (ht < 0 || P == null || ev.type != EventType.Repaint) return;
-            var c = P; int r = ht; var rr = (Res)ht;
+            if (hovered < 0 || P == null || ev.type != EventType.Repaint) return;
+            var c = P; int r = hovered; var rr = (Res)hovered;
             // кто производит и кому нужно — берём прямо из данных (иначе тысячи строк не удержать в голове)
             var sb = new StringBuilder();
             sb.Append("<b>").Append(ResDB.Names[r]).Append("</b>   на складе ").Append(F(c.stock.v[r])).Append(", за месяц +")
@@ -90,7 +90,7 @@ namespace WorldOfObmerex
             GUILayout.Space(6);
             GUILayout.Label("Организация Объединённых Наций", header);
             // Before the UN exists nothing below is shown, including the history list.
-            if (!u.founded) { GUILayout.Label("ООН будет основана в " + 1945 + " году. Тогда страны смогут голосовать за санкции, мир и торговые пакты.", smallWrap); return; }
+            if (!u.founded) { GUILayout.Label("ООН будет основана в " + UNState.FoundYear + " году. Тогда страны смогут голосовать за санкции, мир и торговые пакты.", smallWrap); return; }
             if (u.Sanctioned(W, c)) GUILayout.Label("<color=#f77>Против нас действуют санкции ООН: торговля втрое меньше (ещё " + (u.sanctionUntil[c.id] - W.month) + " мес.).</color>", richWrap);
             if (u.tradePactUntil > W.month) GUILayout.Label("<color=#7d7>Действует всемирный торговый пакт: сборы на рынке ниже.</color>", richWrap);
             var pv = u.pending;
@@ -307,11 +307,11 @@ namespace WorldOfObmerex
                         // Buying is disabled whenever CanBuy returns a reason; a null reason means
                         // the upgrade can be bought.
                         GUI.enabled = why == null;
-                        string uid = b.level < up.minLevel ? "с ур. " + up.minLevel : "Купить\n" + F(cost);
+                        string buyText = b.level < up.minLevel ? "с ур. " + up.minLevel : "Купить\n" + F(cost);
                         // The index is copied so the deferred Do callback buys the upgrade that
                         // was clicked.
                         int ii = i;
-                        if (GUILayout.Button(uid, button, GUILayout.Width(78), GUILayout.Height(30))) Do(() => { gm.ToastIf(gm.Exec(Command.Make(Op.LeisureBuy, b.x, b.y, ii))); RefreshLeisure(); });
+                        if (GUILayout.Button(buyText, button, GUILayout.Width(78), GUILayout.Height(30))) Do(() => { gm.ToastIf(gm.Exec(Command.Make(Op.LeisureBuy, b.x, b.y, ii))); RefreshLeisure(); });
                         // GUI.enabled is global state, so it is turned back on before the next row
                         // is drawn.
                         GUI.enabled = true;
@@ -404,7 +404,7 @@ namespace WorldOfObmerex
 
         void BigTitle(float y)
         {
-            var r = new Rect(VW / 2f - 360, y, VH, 70);
+            var r = new Rect(VW / 2f - 360, y, 720, 70);
             var st = new GUIStyle(title) { fontSize = 46 };
             st.normal.textColor = new Color(0, 0, 0, 0.6f);
             // The same text is drawn twice: first a translucent black copy offset by 3 units as a

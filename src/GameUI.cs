@@ -400,7 +400,7 @@ namespace WorldOfObmerex
         {
             // There is one counter per resource index from 0 to 77. A negative deposit value means
             // the tile has none.
-            int[] counts = new int[78];
+            int[] counts = new int[ResDB.Count];
             MapData map = W.map;
             for (int i = 0; i < map.owner.Length; i++)
                 if (map.owner[i] == c.id && map.deposit[i] >= 0) counts[map.deposit[i]]++;
@@ -443,7 +443,7 @@ namespace WorldOfObmerex
             Stat(ref x, 29f, step, "Армия", F(p.militaryPower));
 
             topRes.Clear();
-            for (int i = 0; i < 78; i++) if (ShowRes(p, i)) topRes.Add(i);
+            for (int i = 0; i < ResDB.Count; i++) if (ShowRes(p, i)) topRes.Add(i);
             if (topRes.Count == 0) return;
 
             // не помещаются — оставляем самые ценные запасы

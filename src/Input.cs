@@ -322,7 +322,7 @@ namespace WorldOfObmerex
                     foreach (var f in Fields(t)) Write(f.GetValue(v), f.FieldType);
                     return;
                 }
-                if (v == null) { w.Write(0); return; }
+                if (v == null) { w.Write(Null); return; }
 
                 var rt = v.GetType();     // фактический тип (поле может хранить наследника)
                 if (IsDef(rt)) { w.Write(Def); w.Write(DefId(v)); return; }
@@ -483,7 +483,7 @@ namespace WorldOfObmerex
                     else if (gd == typeof(Dictionary<,>))
                     {
                         var d = (System.Collections.IDictionary)o;
-                        for (int i = 0; i < cnt; i++) { var k2 = Read(ga[0]); d[k2] = Read(ga[1]); }
+                        for (int i = 0; i < cnt; i++) { var key = Read(ga[0]); d[key] = Read(ga[1]); }
                     }
                     else                        // HashSet<T>
                     {

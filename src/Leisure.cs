@@ -156,12 +156,12 @@ namespace WorldOfObmerex
             c.tourists = c.hotelBeds = c.tourismPull = c.leisureVisitors = c.leisureHappy = c.trafficPenalty = 0f;
 
             // аэропорты и порты повышают транспортную доступность страны
-            float rocket = 0f, worldT = 0f;
+            float airBonus = 0f, portBonus = 0f;
             foreach (var bb in c.buildings) if (bb.built)
-            { if (bb.def.id == "airport") rocket += 0.25f * bb.level * Mathf.Max(0.3f, bb.efficiency); else if (bb.def.id == "port") worldT += 0.08f * bb.level; }
+            { if (bb.def.id == "airport") airBonus += 0.25f * bb.level * Mathf.Max(0.3f, bb.efficiency); else if (bb.def.id == "port") portBonus += 0.08f * bb.level; }
             // Road and rail bonus is capped at 0.5 and the whole score at 2.2; with no routes,
             // airports or ports it is 0.6.
-            c.transportScore = Mathf.Min(2.2f, 0.6f + Mathf.Min(0.5f, c.roads * 0.06f + c.rails * 0.1f) + rocket + worldT);
+            c.transportScore = Mathf.Min(2.2f, 0.6f + Mathf.Min(0.5f, c.roads * 0.06f + c.rails * 0.1f) + airBonus + portBonus);
 
             if (list.Count == 0) { c.tourismIncome = 0f; return; }
             int n = list.Count;
@@ -187,7 +187,7 @@ namespace WorldOfObmerex
             dest *= 0.6f + 0.4f * c.happiness / 100f;   // в несчастную страну ездят неохотнее
             // доход: средний уровень развития живых стран
             float wealth = 0f; int alive = 0;
-            foreach (var t2 in w.countries) if (t2.alive) { wealth += t2.era; alive++; }
+            foreach (var other in w.countries) if (other.alive) { wealth += other.era; alive++; }
             // World average era lifts tourist spending; Max(1, alive) prevents division by zero
             // when no country is alive.
             float bubble = 0.6f + 0.25f * wealth / Mathf.Max(1, alive);
@@ -267,13 +267,13 @@ namespace WorldOfObmerex
                 // Price relative to the square root of quality, raised to -1.3: a price multiplier
                 // of 2 at quality 1 gives about 0.41.
                 float priceFac = Mathf.Pow(LeisureDB.PriceMult[PriceIndex(b)] / Mathf.Sqrt(q[i]), -1.3f);
-                float pop_ = 0.5f + b.popularity;
+                float popF = 0.5f + b.popularity;
                 float adF = b.ads ? 1.15f : 1f;
                 // Splits the city's same-type demand between rivals by their share of quality
                 // times LM.
                 sameType.TryGetValue(Key(b.city, b.def), out float sv); float mulF = sv > 0f ? q[i] * b.LM / sv : 1f;
                 float season = Season(w, b);
-                local[i] = cityShare * L.interest * (1f + m.interest) * incomeF * priceFac * pop_ * adF * mulF * season * cConf;
+                local[i] = cityShare * L.interest * (1f + m.interest) * incomeF * priceFac * popF * adF * mulF * season * cConf;
                 if (b.city != null && (b.city.siege > 0f || b.city.unrest > 70f)) local[i] *= 0.3f;
                 float guests;
                 if (L.hotel)
@@ -289,9 +289,9 @@ namespace WorldOfObmerex
             // 2b. пробки: трафик целевого города = спрос досуга / дороги, которых город заслуживает
             foreach (var ci in c.cities)
             {
-                cityWant.TryGetValue(ci, out float wc); cityRoad.TryGetValue(ci, out float rc2);
+                cityWant.TryGetValue(ci, out float wc); cityRoad.TryGetValue(ci, out float roadCap);
                 // Traffic is capped demand over road budget; above 1 the city is jammed.
-                ci.traffic = rc2 > 0f ? wc / rc2 : 0f;
+                ci.traffic = roadCap > 0f ? wc / roadCap : 0f;
                 // at/(at+6) maps attraction into 0..1, e.g. 6 gives 0.5.
                 cityAttr.TryGetValue(ci, out float at); ci.attract = at / (at + 6f);
             }
@@ -304,12 +304,12 @@ namespace WorldOfObmerex
                 float eff = b.Working ? Mathf.Clamp01(b.efficiency) : 0f;
                 // пробки в городе: карта переполнена — половина заходит, остальные уезжают из-за трафика
                 float jam = b.city != null && b.city.traffic > 1f ? 1f / Mathf.Sqrt(b.city.traffic) : 1f;
-                float want2 = want[i] * jam;
-                float paid = Mathf.Min(cap[i], want2);
+                float jammedWant = want[i] * jam;
+                float paid = Mathf.Min(cap[i], jammedWant);
                 // Guest share is taken before b.guests is overwritten, so seated guests keep the
                 // same share of visitors.
                 float vip = want[i] > 0f ? b.guests / want[i] : 0f;
-                b.demand = want2; b.visitors = paid;
+                b.demand = jammedWant; b.visitors = paid;
                 b.guests = paid * vip;               // проживание только тем, кому хватило места
                 float free = paid - b.guests;
                 b.incTicket = paid * Ticket(c, b, m) * (1f + 0.2f * vip);
@@ -328,7 +328,7 @@ namespace WorldOfObmerex
 
                 // оценка посетителей: качество, день по погоде, цены, скученность, перегрузка, пробки
                 float safety = Safety(b, m);
-                float overload = cap[i] > 0f ? Mathf.Clamp01(want2 / cap[i] - 1f) : 0f;
+                float overload = cap[i] > 0f ? Mathf.Clamp01(jammedWant / cap[i] - 1f) : 0f;
                 float qFac = Mathf.Clamp01((q[i] - 1f) / 1.2f + 0.2f);
                 float price = LeisureDB.PriceMult[PriceIndex(b)];
                 // Base rating 1..5 from efficiency, quality, safety and lack of overload; price

@@ -132,18 +132,18 @@ namespace WorldOfObmerex
                     int i = m.Idx(x, y);
                     if (water[i]) { m.biome[i] = ocean[i] ? Biome.Ocean : Biome.Lake; continue; }
 
-                    // Despite the name, this is the tile's normalised elevation t, not a slope.
+                    // The tile's normalised elevation t, not a slope.
                     // The height bands below are thresholds on t.
-                    float slope = m.TileT(x, y);
+                    float elev = m.TileT(x, y);
                     float u = x / (float)w, v = y / (float)h;
                     float moist = Fbm(rox + u * 4f * sc, roy + v * 4f * sc, 3);
                     float temp = Fbm(rrx + u * 7f * sc + 50f, rty + v * 7f * sc + 50f, 2);
                     float lat = 1f - v + (Mathf.PerlinNoise(rtx + u * 3f * sc + 99f, roy + v * 3f * sc) - 0.5f) * 0.5f;
-                    m.fertility[i] = Mathf.Clamp01(moist * 1.5f - slope * 1.5f - 0.05f);
+                    m.fertility[i] = Mathf.Clamp01(moist * 1.5f - elev * 1.5f - 0.05f);
 
-                    if (slope > 0.42f) m.biome[i] = Biome.Snow;
-                    else if (slope > 0.27f) m.biome[i] = Biome.Mountains;
-                    else if (slope > 0.15f) m.biome[i] = Biome.Hills;
+                    if (elev > 0.42f) m.biome[i] = Biome.Snow;
+                    else if (elev > 0.27f) m.biome[i] = Biome.Mountains;
+                    else if (elev > 0.15f) m.biome[i] = Biome.Hills;
                     else if (moist < 0.4f && lat > 0.6f) { m.biome[i] = Biome.Desert; m.fertility[i] *= 0.2f; }
                     else if (temp > 0.53f && moist > 0.42f) m.biome[i] = Biome.Forest;
                     else if (m.fertility[i] > 0.62f) m.biome[i] = Biome.Fields;

@@ -229,9 +229,8 @@ namespace WorldOfObmerex
 
         public void SetDepositVisible(int x, int y, bool visible)
         {
-            // The local m shadows the map field, so this.m is needed to reach the map.
-            var m = depositMarks[this.m.Idx(x, y)];
-            if (m != null) m.SetActive(visible);
+            var mark = depositMarks[m.Idx(x, y)];
+            if (mark != null) mark.SetActive(visible);
         }
 
         void BuildCursor()
@@ -308,8 +307,8 @@ namespace WorldOfObmerex
                         float sc = w.player.mil.supplyCost[i];       // green cheap → red expensive
                         // Supply cost bands are under 8 green, under 16 yellow, under 24 orange,
                         // and 24 or more red.
-                        Color sc2 = sc < 8 ? new Color(0.2f, 0.8f, 0.3f) : sc < 16 ? new Color(0.9f, 0.85f, 0.2f) : sc < 24 ? new Color(0.95f, 0.55f, 0.15f) : new Color(0.75f, 0.15f, 0.12f);
-                        fill = Color.Lerp(fill, sc2, 0.5f);
+                        Color costColor = sc < 8 ? new Color(0.2f, 0.8f, 0.3f) : sc < 16 ? new Color(0.9f, 0.85f, 0.2f) : sc < 24 ? new Color(0.95f, 0.55f, 0.15f) : new Color(0.75f, 0.15f, 0.12f);
+                        fill = Color.Lerp(fill, costColor, 0.5f);
                     }
                     bool fL = Front(tx - 1, ty, o), fR = Front(tx + 1, ty, o), fB = Front(tx, ty - 1, o), fT = Front(tx, ty + 1, o);
                     Color warRed = new Color(0.9f, 0.08f, 0.05f);

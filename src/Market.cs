@@ -4,9 +4,9 @@ namespace WorldOfObmerex
 {
     public class Market
     {
-        public float[] price = new float[78], trend = new float[78];
-        public readonly float[] lastPrice = new float[78];
-        public Market() { for (int i = 0; i < 78; i++) { price[i] = ResDB.BasePrice[i]; lastPrice[i] = price[i]; } }
+        public float[] price = new float[ResDB.Count], trend = new float[ResDB.Count];
+        public readonly float[] lastPrice = new float[ResDB.Count];
+        public Market() { for (int i = 0; i < ResDB.Count; i++) { price[i] = ResDB.BasePrice[i]; lastPrice[i] = price[i]; } }
 
         public float Fee(World w, Country c)
         {
@@ -57,7 +57,7 @@ namespace WorldOfObmerex
         }
         public void Tick()
         {
-            for (int i = 0; i < 78; i++)
+            for (int i = 0; i < ResDB.Count; i++)
             {
                 // Trend is the change since the previous tick, including purchase shifts between
                 // ticks.

@@ -509,9 +509,9 @@ namespace WorldOfObmerex
                     }
                     if (adj == float.MaxValue) continue;
                     float clump = 0;
-                    foreach (MilUnit o2 in c.mil.units)
-                        if (o2 != u && !o2.dead && o2.IsLand)
-                            if (Dist(o2.tx >= 0 ? o2.tx : o2.x, o2.ty >= 0 ? o2.ty : o2.y, x, y) <= 2) clump += 15f;
+                    foreach (MilUnit v in c.mil.units)
+                        if (v != u && !v.dead && v.IsLand)
+                            if (Dist(v.tx >= 0 ? v.tx : v.x, v.ty >= 0 ? v.ty : v.y, x, y) <= 2) clump += 15f;
                     float score = Dist(u.x, u.y, x, y) + adj + clump + TileCost(w, x, y);
                     if (score < best) { best = score; bx = x; by = y; }
                 }
@@ -610,8 +610,8 @@ namespace WorldOfObmerex
         /// <summary>Рядом свой инженер заметно лучше укрепляет.</summary>
         static bool OwnNear(MilUnit u, string templateId, int r)
         {
-            foreach (MilUnit w in engs)
-                if (!w.dead && w != u && w.owner == u.owner && w.t.id == templateId && Dist(w, u) <= r) return true;
+            foreach (MilUnit v in engs)
+                if (!v.dead && v != u && v.owner == u.owner && v.t.id == templateId && Dist(v, u) <= r) return true;
             return false;
         }
 
@@ -847,11 +847,11 @@ namespace WorldOfObmerex
                 MilUnit a = list[i], b = list[j];
                 // Damage taken by A is B's fire split across all of B's engagements, then divided
                 // by A's toughness. A unit in three fights deals a third of its fire to each.
-                float toB = 0.09f * Fire(w, b, a) / engCount[j] / Tough(w, a);   // урон, полученный A
-                float toA = 0.09f * Fire(w, a, b) / engCount[i] / Tough(w, b);   // урон B
-                extra[i] += toB; extra[j] += toA;
-                if (toA > toB * 1.3f) { a.momentum += 5; b.momentum -= 7; }
-                else if (toB > toA * 1.3f) { b.momentum += 5; a.momentum -= 7; }
+                float lossA = 0.09f * Fire(w, b, a) / engCount[j] / Tough(w, a);   // урон, полученный A
+                float lossB = 0.09f * Fire(w, a, b) / engCount[i] / Tough(w, b);   // урон B
+                extra[i] += lossA; extra[j] += lossB;
+                if (lossB > lossA * 1.3f) { a.momentum += 5; b.momentum -= 7; }
+                else if (lossA > lossB * 1.3f) { b.momentum += 5; a.momentum -= 7; }
             }
             for (int i = 0; i < n; i++)
             {
@@ -1044,8 +1044,8 @@ namespace WorldOfObmerex
             {
                 if (u.dead || u.inCombat) continue;
                 bool trainingUnit = u.order == Order.Train || (!u.IsLand && u.mission == Mission.Reserve);
-                float cap2 = trainingUnit ? 55f : 35f;
-                if (u.exp < cap2) u.exp = Mathf.Min(cap2, u.exp + (trainingUnit ? 0.5f : 0.15f) * m.budget);
+                float expCap = trainingUnit ? 55f : 35f;
+                if (u.exp < expCap) u.exp = Mathf.Min(expCap, u.exp + (trainingUnit ? 0.5f : 0.15f) * m.budget);
             }
         }
 
@@ -1861,12 +1861,12 @@ namespace WorldOfObmerex
                 {
                     // Intelligence on oneself is always 100.
                     if (t == c) { m.intel[t.id] = 100; continue; }
-                    float floor0 = w.diplo.Allied(c, t) ? 80f : w.diplo.Neighbors(c, t) ? 20f : 10f;
-                    floor0 = Mathf.Max(floor0, m.intelFloor);              // минимальный уровень разведки
+                    float floor = w.diplo.Allied(c, t) ? 80f : w.diplo.Neighbors(c, t) ? 20f : 10f;
+                    floor = Mathf.Max(floor, m.intelFloor);              // минимальный уровень разведки
                     float g = gain * (w.diplo.Neighbors(c, t) || w.diplo.AtWar(c, t) ? 1f : 0.4f);
                     // Intel decays by 2 per tick toward a floor: 80 for allies, 20 for neighbors,
                     // otherwise 10, raised by intelFloor.
-                    m.intel[t.id] = Mathf.Clamp(m.intel[t.id] + g - 2f, floor0, 100f);
+                    m.intel[t.id] = Mathf.Clamp(m.intel[t.id] + g - 2f, floor, 100f);
                 }
             }
         }

@@ -274,11 +274,11 @@ namespace WorldOfObmerex
             // Outside active play the player is null, and visibility is then decided by
             // Military.VisibleTo for no particular viewer.
             var player = gm.playing ? w.player : null;
-            float cy = gm.cam.distance;
-            bool detail = cy < DetailDistance;
+            float camDist = gm.cam.distance;
+            bool detail = camDist < DetailDistance;
             var camRot = Quaternion.Euler(0f, gm.cam.yaw, 0f);
             // табличка растёт с удалением камеры, чтобы оставаться читаемой
-            float ds = Mathf.Clamp(cy / 55f, 1f, 4f);
+            float ds = Mathf.Clamp(camDist / 55f, 1f, 4f);
             // Frame-rate-independent smoothing factor. It covers about 63% of the remaining
             // distance every 1/6 s whatever the frame rate.
             float lerp = 1f - Mathf.Exp(-6f * Time.deltaTime);
@@ -323,17 +323,17 @@ namespace WorldOfObmerex
                         // fire in lockstep. For example, a unit at (2,3) gets an offset of
                         // 53*0.137 ≈ 7.26, which wraps to 0.26.
                         float f = Mathf.Repeat(Time.time * 0.9f + (u.x * 7 + u.y * 13) * 0.137f, 1f);
-                        Vector3 t0 = map.Center(u.fx, u.fy);
+                        Vector3 impact = map.Center(u.fx, u.fy);
                         // Clamping height at 0 keeps the impact point above water level when the
                         // terrain sample is below sea level.
-                        t0.y = Mathf.Max(0f, map.SampleY(t0.x, t0.z)) + 0.2f;
-                        Vector3 pt = Vector3.Lerp(tok.pos + new Vector3(0f, .3f, 0f), t0, f);
+                        impact.y = Mathf.Max(0f, map.SampleY(impact.x, impact.z)) + 0.2f;
+                        Vector3 pt = Vector3.Lerp(tok.pos + new Vector3(0f, .3f, 0f), impact, f);
                         // The sine arc peaks at mid-flight. Its height grows with range: a target
                         // 8 units away peaks 1 + 8*0.25 = 3 units above the straight line.
-                        pt.y += Mathf.Sin(f * Mathf.PI) * (1f + Vector3.Distance(tok.pos, t0) * .25f);
+                        pt.y += Mathf.Sin(f * Mathf.PI) * (1f + Vector3.Distance(tok.pos, impact) * .25f);
                         tok.shell.transform.position = pt;
-                        float gk = f > .92f ? 0.6f : 0.14f; // в конце полёта — вспышка разрыва
-                        tok.shell.transform.localScale = new Vector3(gk, gk, gk);
+                        float shellSize = f > .92f ? 0.6f : 0.14f; // в конце полёта — вспышка разрыва
+                        tok.shell.transform.localScale = new Vector3(shellSize, shellSize, shellSize);
                     }
                     // несколько юнитов на одной клетке раздвигаются поперёк взгляда камеры
                     long key = u.x * 100000L + u.y;
@@ -418,11 +418,11 @@ namespace WorldOfObmerex
                     var g = Object.Instantiate(ring, transform);
                     extraRings.Add(g);
                 }
-                var g2 = extraRings[used++];
-                g2.SetActive(true);
-                g2.transform.position = tok.pos + new Vector3(0, .03f, 0);
+                var extraRing = extraRings[used++];
+                extraRing.SetActive(true);
+                extraRing.transform.position = tok.pos + new Vector3(0, .03f, 0);
                 float rs = detail ? 1.8f : 1.3f * ds;
-                g2.transform.localScale = new Vector3(rs, .02f, rs);
+                extraRing.transform.localScale = new Vector3(rs, .02f, rs);
             }
             // Rings left over from a larger earlier selection are hidden rather than destroyed, so
             // they can be reused.

@@ -275,7 +275,7 @@ namespace WorldOfObmerex
                 Route r = new Route { type = Route.Sea, owner = port.owner, a = port.city, b = others[k].city };
                 // Tile centres are placed at (i + 0.5) × 2 in world units; tile (3, 4) maps to x =
                 // 7, z = 9 with the height at 0.
-                foreach (Vector2Int p in path) r.pts.Add(new Vector3((p.x + 0.5f) * 2f, 0f, (p.y + 0.5f) * 2f));
+                foreach (Vector2Int p in path) r.pts.Add(new Vector3((p.x + 0.5f) * MapData.TileSize, 0f, (p.y + 0.5f) * MapData.TileSize));
                 r.Bake();
                 w.routes.Add(r);
                 AddRoute(r);
@@ -336,7 +336,7 @@ namespace WorldOfObmerex
                 v.t.position = p;
                 // Reversing the tangent turns the model to face its direction of travel. Ground
                 // vehicles are levelled by zeroing tan.y, while aircraft keep their pitch.
-                tan *= (float)v.dir;
+                tan *= v.dir;
                 if (v.route.type != Route.Air) tan.y = 0;
                 // LookRotation is skipped for near-zero tangents, which keeps the last rotation.
                 if (tan.sqrMagnitude > 1e-4f) v.t.rotation = Quaternion.LookRotation(tan, Vector3.up);

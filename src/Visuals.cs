@@ -843,11 +843,11 @@ public static class Visuals
             case "citypark":
                 Cube(0, 0, 1.85f, .03f, 1.85f, GrassC);
                 Cube(0, 0, 1.85f, .035f, .14f, SandC); Cube(0, 0, .14f, .035f, 1.85f, SandC); // the crossing paths
-                { var trees = new[] { -.6f, .6f, -.6f, .6f, -.3f, .3f, -.75f, .75f, .3f, -.3f };
+                { var tx = new[] { -.6f, .6f, -.6f, .6f, -.3f, .3f, -.75f, .75f, .3f, -.3f };
                   var tz = new[] { -.6f, .6f, .6f, -.6f, -.75f, .75f, .2f, -.2f, -.35f, .4f };
                   // Up to ten trees, matching the ten fixed spots: 5 at level 1, 7 at level 2,
                   // then the full ten from level 4.
-                  for (int i = 0; i < Mathf.Min(10, 3 + L * 2); i++) Tree(trees[i], tz[i], .8f + .1f * L); }
+                  for (int i = 0; i < Mathf.Min(10, 3 + L * 2); i++) Tree(tx[i], tz[i], .8f + .1f * L); }
                 if (b.HasUp(0)) { Cyl(0, 0, .4f, .08f, Concrete); Cyl(0, 0, .1f, .35f, WaterC, .08f); }
                 if (b.HasUp(1)) { Umbrella(.35f, -.25f, RedC); Umbrella(-.3f, .3f, YellowC); }
                 if (b.HasUp(2)) Cube(.45f, -.45f, .6f, .045f, .45f, WaterC);
@@ -935,9 +935,9 @@ public static class Visuals
                 break;
 
             case "concert":
-                float cone = .9f + .15f * L;
-                Cyl(0, .15f, cone * 1.3f, .05f, Concrete);
-                Sph(0, .4f, cone, a, 0); // the dome
+                float dome = .9f + .15f * L;
+                Cyl(0, .15f, dome * 1.3f, .05f, Concrete);
+                Sph(0, .4f, dome, a, 0); // the dome
                 Cube(0, -.1f, .8f, .2f, .4f, Dark); // the speakers
                 if (b.HasUp(1)) { for (int i = 0; i < 3; i++) Cyl(-.4f + i * .4f, -.3f, .03f, .9f, new Color(.9f, .3f, .9f), .2f); } // lighting rigs
                 if (b.HasUp(4)) { Umbrella(-.7f, -.7f, PinkC); Umbrella(.7f, -.7f, YellowC); }
@@ -1032,12 +1032,12 @@ public static class Visuals
                 int slides = Mathf.Min(5, L + (b.HasUp(1) ? 2 : 0));
                 var sh = .6f + .2f * L;
                 Cube(.7f, .7f, .25f, sh, .25f, Concrete); // the tower the slides coil around
-                var splat = new[] { YellowC, RedC, new Color(.3f, .8f, .4f), PinkC, new Color(.6f, .3f, .9f) };
+                var slideColors = new[] { YellowC, RedC, new Color(.3f, .8f, .4f), PinkC, new Color(.6f, .3f, .9f) };
                 for (int i = 0; i < slides; i++)
                 {
                     var ang = i * .5f;
                     var bottom = new Vector3(.7f - Mathf.Cos(ang) * 1.1f, .06f, .7f - Mathf.Sin(ang) * 1.1f);
-                    Beam(new Vector3(.7f, sh - i * .08f, .7f), bottom, .09f, splat[i % splat.Length]);
+                    Beam(new Vector3(.7f, sh - i * .08f, .7f), bottom, .09f, slideColors[i % slideColors.Length]);
                 }
                 if (b.HasUp(4)) Umbrella(-.75f, .05f, RedC);
                 if (b.HasUp(5)) { Cube(-.75f, .8f, .3f, .2f, .25f, GoldC); Cube(-.4f, .8f, .25f, .04f, .2f, WaterC); } // the big centre
