@@ -51,7 +51,7 @@ namespace WorldOfObmerex
             "Металлургия", "Машиностроение", "Химия", "Электроника", "Развлечения"
         };
 
-        // Per-level multipliers (index level-1)
+        // Numerals for the names of later level stages
         public static readonly string[] Roman = { "I", "II", "III", "IV", "V", "VI", "VII", "VIII", "IX" };
         /// <summary>
         /// Level multiplier, indexed by level minus 1. Example: level 4 gives 6, so a level-4
@@ -74,7 +74,7 @@ namespace WorldOfObmerex
             { "маленькое хозяйство", "хозяйство", "большое хозяйство", "огромное хозяйство", "агрокомплекс" };
 
         /// <summary>
-        /// Tech needed for each level of a building with n levels; entry 0 is level 1, and null
+        /// Tech needed for each level of a building with n levels; entry 0 is level 2, and null
         /// means no tech. One level needs nothing and gets an empty array; counts above 6 take the
         /// eight-entry default.
         /// </summary>
@@ -83,8 +83,8 @@ namespace WorldOfObmerex
             switch (n)
             {
                 case 1: return new string[0];
-                // For two levels the single entry belongs to level 1, so level 1 needs
-                // "industrial", unlike the other counts where level 1 is null.
+                // For two levels the single entry belongs to level 2, so level 2 needs
+                // "industrial", unlike the other counts where level 2 is null.
                 case 2: return new[] { "industrial" };
                 case 3: return new[] { null, "industrial" };
                 case 4: return new[] { null, "industrial", "massprod" };

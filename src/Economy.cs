@@ -300,7 +300,7 @@ namespace WorldOfObmerex
             c.powerSupply = supply;
             c.powerDemand = demand;
             float science = 2f + c.education * 0.02f;
-            float commerce = 0f, admin = 0f, militaryCap = 0f, happyBonus = 0f;
+            float commerce = 0f, admin = 0f, happyBonus = 0f;
             float eduCap = 0f, healthCap = 0f;
             float logisticsMult = 1f + c.Logistics;
             float mobGoods = Military.MobGoods[c.mil.mobilization];

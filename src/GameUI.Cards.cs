@@ -408,10 +408,10 @@ namespace WorldOfObmerex
             if (!gm.boxActive || Event.current.type != EventType.Repaint) return;
             var a = gm.boxStart; var b = In.MousePos;
             // The mouse position has y pointing up. It is flipped against Screen.height and
-            // divided by the scale s to get GUI coordinates, whichever corner the drag started
+            // divided by the scale to get GUI coordinates, whichever corner the drag started
             // from.
-            float x1 = Mathf.Min(a.x, b.x) / s, x2 = Mathf.Max(a.x, b.x) / s;
-            float y1 = (Screen.height - Mathf.Max(a.y, b.y)) / s, y2 = (Screen.height - Mathf.Min(a.y, b.y)) / s;
+            float x1 = Mathf.Min(a.x, b.x) / scale, x2 = Mathf.Max(a.x, b.x) / scale;
+            float y1 = (Screen.height - Mathf.Max(a.y, b.y)) / scale, y2 = (Screen.height - Mathf.Min(a.y, b.y)) / scale;
             var rr = new Rect(x1, y1, x2 - x1, y2 - y1);
             Fill(rr, new Color(1, .9f, .3f, .12f));
             var c = new Color(1, .9f, .3f, .9f);

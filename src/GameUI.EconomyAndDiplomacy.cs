@@ -68,7 +68,7 @@ namespace WorldOfObmerex {
             GUILayout.BeginHorizontal();
             GUILayout.Label($"Лимит: {F(C.tradeUsed)} / {F(C.tradeCap)} в мес.   Комиссия: {Mathf.RoundToInt(W.market.Fee(W, C) * 100)}%   Партия:", small);
             foreach (int n in new[] { 10, 50, 200 })
-                if (GUILayout.Button(n.ToString(), lot == n ? buttonSel : button, GUILayout.Width(NH))) lot = n;
+                if (GUILayout.Button(n.ToString(), lot == n ? buttonSel : button, GUILayout.Width(44))) lot = n;
             GUILayout.EndHorizontal();
             GUILayout.BeginHorizontal();
             GUILayout.Label("Показаны товары, которые есть на складе, производятся или расходуются.", smallWrap);
@@ -92,7 +92,7 @@ namespace WorldOfObmerex {
                     // coordinates; in Layout events that rect is not yet valid.
                     if (Event.current.type == EventType.Repaint && GUILayoutUtility.GetLastRect().Contains(Event.current.mousePosition)) hoverRes = i;
                     GUILayout.Label("<b>" + F(C.stock[res]) + "</b> / " + F(C.storageCap), small, GUILayout.Width(84));
-                    GUILayout.Label(Signed(netRate), small, GUILayout.Width(NH));
+                    GUILayout.Label(Signed(netRate), small, GUILayout.Width(44));
                     float tr = W.market.trend[i];
                     // A rising price is drawn red and a falling one green, because a higher price
                     // is bad for the buyer. Changes within ±0.02 show no arrow.

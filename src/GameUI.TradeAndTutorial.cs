@@ -7,7 +7,7 @@ namespace WorldOfObmerex
 {
     public partial class GameUI : MonoBehaviour
     {
-        float s = 1f;
+        float scale = 1f;
         float VW = 1280f;
         readonly List<Rect> blockers = new List<Rect>();
         readonly List<Action> deferred = new List<Action>();

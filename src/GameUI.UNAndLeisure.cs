@@ -71,8 +71,8 @@ namespace WorldOfObmerex
             // margins), so the wrapped text fits the box exactly.
             float h = smallWrap.CalcHeight(new GUIContent(tx), 444f) + 12f;
             // Input mouse position has its origin at the bottom left and is in screen pixels;
-            // flipping y and dividing by the UI scale s turns it into GUI coordinates.
-            var m = new Vector2(In.MousePos.x / s, (Screen.height - In.MousePos.y) / s);
+            // flipping y and dividing by the UI scale turns it into GUI coordinates.
+            var m = new Vector2(In.MousePos.x / scale, (Screen.height - In.MousePos.y) / scale);
             // The x position is clamped so the 460-wide box stays 6 units from the right edge; for
             // example with VW 1280 the box never starts past 814.
             var r2 = new Rect(Mathf.Min(m.x + 14, VW - 460f - 6), m.y + 18, 460, h);

@@ -63,8 +63,8 @@ namespace WorldOfObmerex
         {
             Vector2 m = In.MousePos;
             // Input measures y from the bottom of the screen and GUI measures it from the top.
-            // Both are divided by s to match the scaled GUI space the blockers are stored in.
-            Vector2 pos = new Vector2(m.x / s, (Screen.height - m.y) / s);
+            // Both are divided by scale to match the scaled GUI space the blockers are stored in.
+            Vector2 pos = new Vector2(m.x / scale, (Screen.height - m.y) / scale);
             for (int i = 0; i < blockers.Count; i++) if (blockers[i].Contains(pos)) return true;
             return false;
         }
@@ -167,12 +167,12 @@ namespace WorldOfObmerex
         {
             if (gm == null || gm.world == null || gm.cam == null) return;
             InitStyles();
-            // Example: a 1080px-high screen with UiScale 1 gives s = 1.5, so the virtual width is
+            // Example: a 1080px-high screen with UiScale 1 gives scale = 1.5, so the virtual width is
             // 1920 / 1.5 = 1280. The 0.5 floor keeps tiny windows from shrinking the text to
             // nothing.
-            s = Mathf.Max(0.5f, Screen.height / VH * Settings.UiScale);
-            VW = Screen.width / s;
-            GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(s, s, 1f));
+            scale = Mathf.Max(0.5f, Screen.height / VH * Settings.UiScale);
+            VW = Screen.width / scale;
+            GUI.matrix = Matrix4x4.TRS(Vector3.zero, Quaternion.identity, new Vector3(scale, scale, 1f));
             // Panel, build category and tab are copied only on Layout, so Layout and Repaint of
             // one event pair draw the same controls. GUILayout fails if the control count changes
             // between the two passes.
@@ -231,7 +231,7 @@ namespace WorldOfObmerex
                 Vector3 sp = cam.WorldToScreenPoint(wp);
                 // A point behind the camera has z ≤ 0 and would project mirrored onto the screen.
                 if (sp.z <= 0) continue;
-                float sx = sp.x / s, sy = (Screen.height - sp.y) / s;
+                float sx = sp.x / scale, sy = (Screen.height - sp.y) / scale;
                 // The 100px horizontal margin lets half-visible names slide in at the edges.
                 // Anything above the top bar is skipped.
                 if (sx < -100 || sx > VW + 100 || sy < TopH || sy > VH + 20f) continue;

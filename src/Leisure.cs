@@ -144,7 +144,7 @@ namespace WorldOfObmerex
         /// </summary>
         static long Key(City c, BuildingDef d) { return ((long)(c != null ? c.GetHashCode() : 0) << 16) ^ d.index; }
 
-        // ──────────────────────────────────────────────────────────── ЕЖЕДНЕВНЫЙ ПЕРЕСЧЁТ
+        // ──────────────────────────────────────────────────────────── ЕЖЕМЕСЯЧНЫЙ ПЕРЕСЧЁТ
         public static void Tick(World w, Country c, bool dry, float pop)
         {
             list.Clear();
@@ -173,7 +173,7 @@ namespace WorldOfObmerex
             // Income relative to era, clamped to 0.4..1.8, so local spending never drops to zero
             // or explodes.
             float incomeF = Mathf.Clamp(c.income / (0.6f + 0.5f * c.era), 0.4f, 1.8f);
-            float dest = 1f, cConf = 1f, cMob = 1f;
+            float dest = 1f, cConf = 1f;
             bool wartime = w.diplo != null && w.diplo.AtWarAny(c);
             if (wartime)
             {
@@ -207,7 +207,7 @@ namespace WorldOfObmerex
                 if (rt.b != null && cityRoad.ContainsKey(rt.b)) cityRoad[rt.b] += rc;
             }
 
-            float pullSum = 0f; int n0 = n;
+            float pullSum = 0f;
             float hotelCap = 0f, lodgeSum = 0f;
 
             // 1. свойства и «притяжение» (туристская привлекательность × мощность × сезон × тёплое море)
@@ -340,12 +340,12 @@ namespace WorldOfObmerex
 
                 if (!dry)
                 {
-                    // Popularity drifts at most 0.04 per day toward the rating target; ads add
+                    // Popularity drifts at most 0.04 per month toward the rating target; ads add
                     // 0.2, war removes 0.25.
                     float target = Mathf.Clamp01((b.rating - 1f) / 4f * 0.85f + (b.ads ? 0.2f : 0f) - (wartime ? 0.25f : 0f));
                     b.popularity = Mathf.MoveTowards(b.popularity, target, 0.04f);
                     // Risky venues roll an incident only when safety is below 0.75; at safety 0.5
-                    // the daily chance is 2 percent.
+                    // the monthly chance is 2 percent.
                     if (L.risky && b.Working && paid > 0f && w.rnd.NextDouble() < Mathf.Clamp01(0.75f - safety) * 0.08f)
                     {
                         b.popularity = Mathf.Max(0f, b.popularity - 0.3f);

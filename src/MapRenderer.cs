@@ -17,13 +17,13 @@ namespace WorldOfObmerex
         static readonly Color[] BiomeColors = {
             new Color(0.10f, 0.25f, 0.45f),   // Ocean
             new Color(0.16f, 0.38f, 0.58f),   // Lake
-            new Color(0.85f, 0.80f, 0.58f),   // Sand
+            new Color(0.85f, 0.80f, 0.58f),   // Beach
             new Color(0.48f, 0.66f, 0.30f),   // Plains (overridden by fertility)
             new Color(0.62f, 0.72f, 0.28f),   // Fields (overridden by fertility)
             new Color(0.22f, 0.45f, 0.20f),   // Forest
             new Color(0.86f, 0.76f, 0.48f),   // Desert
-            new Color(0.52f, 0.52f, 0.36f),   // Savanna
-            new Color(0.50f, 0.47f, 0.44f),   // Mountain
+            new Color(0.52f, 0.52f, 0.36f),   // Hills
+            new Color(0.50f, 0.47f, 0.44f),   // Mountains
             new Color(0.93f, 0.94f, 0.96f),   // Snow
         };
 

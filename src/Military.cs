@@ -687,7 +687,6 @@ namespace WorldOfObmerex
                 if (u.order == Order.Redeploy) moves *= 3f;
                 if (u.order == Order.Retreat) moves *= 1.3f;
                 bool sapper = OwnNear(u, "eng", 2) || u.t.id == "eng";
-                int moved = 0;
                 // Movement spends its budget step by step. A step the unit cannot afford stops the
                 // loop, and leftover points carry over, capped at 6, so slow terrain is eventually
                 // crossed.
@@ -712,7 +711,7 @@ namespace WorldOfObmerex
                     if (moves < cost) break;
                     moves -= cost;
                     u.x = p.x; u.y = p.y;
-                    u.pathIdx++; moved++; u.moved = true;
+                    u.pathIdx++; u.moved = true;
                     u.entrench = 0;
                     // Stopping next to an enemy zeroes the remaining moves. The unit then engages
                     // in Combat this tick instead of slipping past.

@@ -91,11 +91,11 @@ namespace WorldOfObmerex
             var go = new GameObject(r.type == Route.Road ? "Road" : "Railway");
             go.transform.SetParent(transform, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            // Roads get the modern surface only when the owner's era is at least Era.Modern, and
+            // Roads get the modern surface only when the owner's era is at least 2, and
             // rail always uses railMat; a road with no owner stays on roadMat. Only road renderers
             // are recorded for RefreshRoadStyles.
             var mr = go.AddComponent<MeshRenderer>();
-            // Iron track keeps its rail-dark colour forever; roads get asphalt once era 2 (Era.Modern = 2) —
+            // Iron track keeps its rail-dark colour forever; roads get asphalt once era 2 —
             // material swap only, the strip mesh is untouched. Distinct surfaces either way. RefreshRoadStyles()
             // re-points these renderers later.
             mr.sharedMaterial = r.type == Route.Rail ? railMat

@@ -7,7 +7,7 @@ namespace WorldOfObmerex
 /// is a dot, and a farm should look like a farm rather than a box.</summary>
 public static class Visuals
 {
-    /// <summary>Every server build rebuilds the world. The caches must not hold
+    /// <summary>Every new or loaded world rebuilds the scene. The caches must not hold
     /// materials from the torn-down scene.</summary>
     public static void Reset()
     {
