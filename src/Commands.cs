@@ -44,7 +44,7 @@ namespace WorldOfObmerex
 
     public static class Commands
     {
-        private const int ResCount = 78;
+        private const int ResCount = ResDB.Count;
 
         // ---------- общие проверки ----------
 

@@ -274,14 +274,14 @@ namespace WorldOfObmerex
             if (war[ai.id, other.id]) return "Мы воюем";
             if (amount <= 0) return "Укажите количество товара";
             if (monthly < 0) return "Цена не может быть отрицательной";
-            if (rel_(ai, other) < -40) return ai.name + " не желает иметь с вами дел (отношения ниже −40)";
+            if (Rel(ai, other) < -40) return ai.name + " не желает иметь с вами дел (отношения ниже −40)";
             int dup = 0;
             foreach (Treaty t in treaties) if (t.IsGoods && t.goods == r && ((t.payer == ai && t.receiver == other) || (t.payer == other && t.receiver == ai))) dup++;
             if (dup > 0) return "Договор на поставки этого товара уже действует";
             float val = MarketValue(r, amount);
             // Relations are clamped to −40..100 and made a fraction; only positive relations
             // affect price.
-            float rf = Mathf.Clamp(rel_(ai, other), -40, 100) / 100f;
+            float rf = Mathf.Clamp(Rel(ai, other), -40, 100) / 100f;
             if (aiBuys)
             {
                 if (ai.stock[r] > ai.storageCap * 0.7f) return ai.name + " отказывается: её склады этим товаром и так полны";
@@ -349,7 +349,7 @@ namespace WorldOfObmerex
         // Максимум ежемесячно, который ai согласится платить контрагенту. 0 — не согласится никогда.
         public float MaxPay(Country ai, Country other)
         {
-            float r = rel_(ai, other);
+            float r = Rel(ai, other);
             if (r < -10) return 0;
             // Share of income goes from 3% at relations −10 to 20% at +100. Example: relations +45
             // gives 0.03 + 0.5 × 0.17 = 11.5%.
@@ -363,14 +363,13 @@ namespace WorldOfObmerex
             return Mathf.Max(0f, limit);
         }
 
-        float rel_(Country a, Country b) { return rel[a.id, b.id]; }
 
         // Причина отказа ИИ принять договор (null — примет).
         public string DealRefusal(Country ai, Country other, float monthly, bool aiPays)
         {
             if (war[ai.id, other.id]) return "Мы воюем";
             if (Deal(ai, other) != null) return "Платный договор уже действует";
-            float r = rel_(ai, other);
+            float r = Rel(ai, other);
             if (!aiPays)
             {
                 if (r < -40) return ai.name + " не желает иметь с вами дел (отношения ниже −40)";
@@ -474,7 +473,7 @@ namespace WorldOfObmerex
         {
             if (war[ai.id, p.id]) return;
             foreach (Offer o in offers) if (o.from == ai && o.kind == 3 && To(o) == p) return; // не спамить
-            float r = rel_(ai, p);
+            float r = Rel(ai, p);
             if (r < 0) return;
             int months = DealTerms[w.rnd.Next(DealTerms.Length)];
             // Sixty percent of the time a goods offer is tried first; otherwise, or if none fits,

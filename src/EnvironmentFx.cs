@@ -130,14 +130,13 @@ namespace WorldOfObmerex
             {
                 ParticleSystem.EmissionModule em = rain.emission;
                 em.rateOverTime = rainFade * 1800f;
-                GameManager gm = GameManager.I;
-                if (gm != null && gm.cam != null)
+                if (g != null && g.cam != null)
                 {
-                    Vector3 p = gm.cam.pivot;
+                    Vector3 p = g.cam.pivot;
                     // The rain box follows the pivot and grows with zoom within 25–140 units so it
                     // covers the view without huge emission areas.
-                    float span = Mathf.Clamp(gm.cam.distance * 0.9f, 25f, 140f);
-                    rain.transform.position = new Vector3(p.x, p.y + Mathf.Clamp(gm.cam.distance * 0.5f, 12f, 60f), p.z);
+                    float span = Mathf.Clamp(g.cam.distance * 0.9f, 25f, 140f);
+                    rain.transform.position = new Vector3(p.x, p.y + Mathf.Clamp(g.cam.distance * 0.5f, 12f, 60f), p.z);
                     ParticleSystem.ShapeModule sh = rain.shape;
                     sh.scale = new Vector3(span, span, 1f);
                 }

@@ -362,9 +362,9 @@ namespace WorldOfObmerex
         {
             // With no diplomacy data or an unowned tile, nothing is ever a front.
             if (owner < 0 || !m.In(x, y) || w.diplo == null) return false;
-            int o2 = m.owner[m.Idx(x, y)];
+            int other = m.owner[m.Idx(x, y)];
             // Unowned neighbours and same-owner neighbours are never fronts.
-            return o2 >= 0 && o2 != owner && w.diplo.war[owner, o2];
+            return other >= 0 && other != owner && w.diplo.war[owner, other];
         }
 
         // A border edge exists if the neighbouring tile isn't the same owner (incl. unowned).

@@ -1461,11 +1461,10 @@ namespace WorldOfObmerex
                 return "Цель вне радиуса действия (" + Mathf.RoundToInt(u.t.range) + " кл.) — перебазируйтесь ближе";
             u.ax = tx; u.ay = ty;
             // тип удара по возможностям подразделения
-            Building foeB = b;
-            if (foeB != null && foeB.owner != c && foeB.built && StrikePower(u.t) > 0)
+            if (b != null && b.owner != c && b.built && StrikePower(u.t) > 0)
             {
                 u.mission = Mission.Bombing;                        // удар по зданию
-                return u.name + " наносит удары по зданию «" + foeB.Name + "»";
+                return u.name + " наносит удары по зданию «" + b.Name + "»";
             }
             u.mission = u.t.strategic > 0 ? Mission.Bombing : u.t.groundAttack > 0 ? Mission.GroundSupport
                         : u.t.airAttack > 0 ? Mission.Superiority : Mission.Recon;
